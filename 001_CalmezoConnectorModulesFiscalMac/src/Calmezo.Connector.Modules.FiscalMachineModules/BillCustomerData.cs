@@ -1,0 +1,7 @@
+namespace Calmezo.Connector.Modules.FiscalMachineModules
+{
+    public sealed class BillCustomerData
+    {
+        public string ItalianFiscalCode { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Calmezo.Connector.Modules.FiscalMachineModules
+{
+    public enum BillAssigneeDataDiscriminator
+    {
+        BillCustomerData,
+        BillCompanyData
+    }
+}

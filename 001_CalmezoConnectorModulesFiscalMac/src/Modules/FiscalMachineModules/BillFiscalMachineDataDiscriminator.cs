@@ -1,0 +1,7 @@
+namespace Calmezo.Connector.Modules.FiscalMachineModules
+{
+    public enum BillFiscalMachineDataDiscriminator
+    {
+        ItalianFiscalMachineData,
+    }
+}

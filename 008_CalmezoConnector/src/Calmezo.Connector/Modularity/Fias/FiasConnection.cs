@@ -1,0 +1,87 @@
+using System;
+using System.Linq;
+using System.Net.Sockets;
+using log4net;
+using Calmezo.Utils;
+
+namespace Calmezo.Connector.Modularity.Fias
+{
+    /// <summary>
+    /// Data structure for relation between socket and buffers.
+    /// </summary>
+    public class FiasConnection
+    {
+        private static readonly Int32 BufferSize = 1024;
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="FiasConnection"/> class.
+        /// </summary>
+        /// <param name="socket">The socket.</param>
+        /// <param name="log">The log.</param>
+        public FiasConnection(Socket socket, ILog log)
+        {
+            Socket = socket;
+            Buffer = new Byte[BufferSize];
+            Log = log;
+        }
+
+        /// <summary>
+        /// Gets the socket.
+        /// </summary>
+        public Socket Socket { get; }
+
+        /// <summary>
+        /// Gets the buffer.
+        /// </summary>
+        public Byte[] Buffer { get; }
+
+        private ILog Log { get; }
+
+        /// <summary>
+        /// Reads the and sets the specified socket.
+        /// </summary>
+        /// <returns></returns>
+        public String Read()
+        {
+            while (true)
+            {
+                Socket.Receive(Buffer);
+                var message = this.ParseResponse(Buffer);
+
+                if (!message.Trimed().IsEmptyOrWhitespace())
+                {
+                    return message;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sends the message through socket.
+        /// </summary>
+        /// <param name="data">The data.</param>
+        /// <returns>Succesful flag.</returns>
+        public Boolean Send(Byte[] data)
+        {
+            try
+            {
+                this.Socket.Send(data);
+                return true;
+            }
+            catch (SocketException ex)
+            {
+                this.Log.LogWarning("[Fias] Exception while data sending.", new { e = ex });
+            }
+
+            return false;
+        }
+
+        private String ParseResponse(Byte[] bytes)
+        {
+            var endOfMessageTransmission = 3;
+            var startOfMessageTransmission = 2;
+
+            var clearMessage = bytes.Where(b => b != endOfMessageTransmission && b != startOfMessageTransmission).ToArray();
+            return System.Text.Encoding.ASCII.GetString(clearMessage);
+        }
+    }
+}

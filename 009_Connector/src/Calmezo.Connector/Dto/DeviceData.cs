@@ -1,0 +1,10 @@
+using NodaTime;
+using System;
+
+namespace Calmezo.Connector.Dto
+{
+    public sealed class DeviceData
+    {
+        public string Type { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
+{
+    public enum ProcessingState
+    {
+        InvalidCreditCardUsage,
+        PaymentCharged,
+        PreauthorizationConfirmed
+    }
+}

@@ -1,0 +1,93 @@
+using Calmezo.Connector.Modularity;
+using Calmezo.Connector.Modularity.Commands;
+using Calmezo.Connector.ServerApi.V1.Commands;
+using Newtonsoft.Json.Linq;
+using NodaTime;
+using System;
+using System.Linq;
+
+namespace Calmezo.Connector.Modules.KeyCutterOnityModule
+{
+    public class KeyCutterOnityModule : PluginBase
+    {
+        public const string KeyCutterDeviceType = "OnityKeyCutter";
+
+        private static readonly KeyCutterOnityModule Instance = new KeyCutterOnityModule();
+
+        [Plugin]
+        public static KeyCutterOnityModule Default => Instance;
+
+        public override string UniqueIdentifier => "{46254FF2-C21E-4BAD-8CC1-2B254315C728}";
+
+        public override string DisplayName => "Key cutter Onity";
+
+        public override string Description => "Can control key cutters from Onity.";
+
+        public override string DisplayVersion => "0.1";
+
+        public override string[] SupportedDeviceTypes => new[] { KeyCutterDeviceType };
+
+        protected override PluginCommand CreatePluginCommand(object commandData)
+        {
+            Check.ThrowIfArgIsNull(commandData, nameof(commandData));
+
+            var v1Data = (DeviceCommand)commandData;
+            PluginCommand command = new PluginCommand { State = PluginCommandState.Pending };
+
+            UpdatePluginCommand(command, v1Data);
+
+            return command;
+        }
+
+        protected override void ProcessCommand(PluginCommand command)
+        {
+            this.Log.Info($"OnityCard. CommandID: {command.Id}");
+
+            var data = (DeviceCommand)command.InputData;
+            dynamic deviceData = data.Data;
+ 
+            Uri uri = new Uri((string)deviceData.ApiUrl);
+
+            var message = GetMessage(deviceData);
+            Connection connection = new Connection(uri);
+            try
+            {
+                connection.SendMessage(message);
+            }
+            catch (ConnectionException ex)
+            {
+                command.SetErrorState(ex.Message);
+            }
+        }
+
+        protected OnityMessage GetMessage(dynamic data)
+        {
+            DateTimeZone timezone = this.HostInfo.LocalTimeZone;
+            var keyCutterId = (string)data.KeyCutterId;
+            var keyCount = (int)data.KeyCount;
+            var endUtc = (DateTime)data.EndUtc;
+            DateTime endDateTime = Instant.FromDateTimeUtc(endUtc).InZone(timezone).ToDateTimeUnspecified();
+
+            var lockIds = ((JArray)data.LockIds).ToArray().Select(item => (string)((JValue)item).Value)
+                .FirstOrDefault();
+
+            return new OnityMessage(endDateTime, keyCutterId, lockIds, keyCount);
+        }
+
+        private void UpdatePluginCommand(PluginCommand command, DeviceCommand data)
+        {
+            Check.ThrowIfArgIsNull(command, "command");
+            Check.ThrowIfArgIsNull(data, "v1Data");
+
+            command.InputData = data;
+
+            command.Id = data.Id;
+            command.DeviceId = data.Device.Id;
+            command.DeviceName = data.Device.Name;
+            command.DeviceTypeName = data.Device.Type;
+
+            command.DisplayName = data.Id;
+            command.CreatedUtc = data.CreatedUtc;
+        }
+    }
+}

@@ -1,0 +1,122 @@
+namespace Calmezo.Connector
+{
+    using System;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Linq;
+    using System.Management;
+    using System.Reflection;
+    using System.Threading.Tasks;
+
+    using Calmezo.Connector.Collections;
+    using Calmezo.Connector.Linq;
+
+    using log4net;
+    using log4net.Config;
+
+    internal class Program
+    {
+        internal static readonly Program Default = new Program();
+
+        public ILog Log
+        {
+            get
+            {
+                return LogManager.GetLogger(this.GetType());
+            }
+        }
+
+        public static int Main(string[] args)
+        {
+            if (CmdHelper.HasFlag("/debug"))
+            {
+                if (!Debugger.IsAttached)
+                {
+                    Debugger.Launch();
+                }
+            }
+
+            InitializeLoging();
+
+            int exitCode = Default.Run(args);
+            return exitCode;
+        }
+
+        public Version FindCurrentVersion()
+        {
+            var versionAttrribute = this.GetType().Assembly.GetCustomAttributes(false).OfType<AssemblyFileVersionAttribute>().FirstOrDefault();
+            return versionAttrribute.IfDefined(v => {
+                Version.TryParse(v.Version, out var version);
+                return version;
+            });
+        }
+
+        public string GetStartDirPath()
+        {
+            var entryAssembly = Assembly.GetEntryAssembly();
+            return entryAssembly.IfDefined(a => Path.GetDirectoryName(entryAssembly.Location));
+        }
+
+        private static void InitializeLoging()
+        {
+            XmlConfigurator.Configure();
+        }
+
+        private int Run(string[] args)
+        {
+            if (this.IsAlreadyRunning())
+            {
+                Environment.Exit(1);
+            }
+
+            var task = this.WatchOrStartMainApp(args);
+
+            int exitCode = task.Result;
+            return exitCode;
+        }
+
+        private Task<int> WatchOrStartMainApp(string[] args)
+        {
+            return this.mainApp.WatchOrStartMainAppAsync(args);
+        }
+
+        private bool IsAlreadyRunning()
+        {
+            try
+            {
+                using (var mgmtCollection = new ManagementObjectSearcher("SELECT ProcessId, ExecutablePath, CommandLine FROM Win32_Process").Get())
+                {
+                    var startDirPath = this.GetStartDirPath();
+                    string parentDirectory = Path.GetFullPath(Path.Combine(startDirPath, "..\\"));
+
+                    Process currentProcess = Process.GetCurrentProcess();
+
+                    var processesInfo = from mo in mgmtCollection.Cast<ManagementObject>()
+                        join p in Process.GetProcesses() on (uint)mo["ProcessId"] equals (uint)p.Id
+                        select new
+                        {
+                            Process = p,
+                            Path = (string)mo["ExecutablePath"]
+                        };
+
+                    var filtered = processesInfo
+                        .Where(p => p.Path.NonEmpty()
+                                    && p.Path.ToLowerInvariant().Contains(parentDirectory.ToLowerInvariant())
+                                    && p.Process.ProcessName.ToLowerInvariant().SafeEquals(currentProcess.ProcessName.ToLowerInvariant()))
+                        .ToList();
+
+                    bool isAlreadyRunning = filtered.IsMultiple();
+                    return isAlreadyRunning;
+                }
+            }
+            catch (Exception e)
+            {
+                Program.Default.Log.LogError(e);
+            }
+
+            return false;
+        }
+
+        private readonly MainAppManager mainApp = new MainAppManager();
+    }
+}

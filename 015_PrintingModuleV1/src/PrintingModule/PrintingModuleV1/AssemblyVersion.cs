@@ -1,0 +1,9 @@
+using System.Reflection;
+
+[assembly: AssemblyVersion("0.1.122.6838")]
+class AssemblyVersionConstants
+{
+    public const string ManualVersion = "0.1.122";
+    public const string FullVersion = "0.1.122.6838";
+    private const string AppVersionTimestamp = "6838";
+}

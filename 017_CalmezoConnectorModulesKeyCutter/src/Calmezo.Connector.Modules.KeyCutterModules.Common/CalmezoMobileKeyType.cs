@@ -1,0 +1,9 @@
+namespace Calmezo.Connector.Modules.KeyCutterModules
+{
+    public enum CalmezoMobileKeyType
+    {
+        Salto,
+        Onity,
+        Hotek
+    }
+}

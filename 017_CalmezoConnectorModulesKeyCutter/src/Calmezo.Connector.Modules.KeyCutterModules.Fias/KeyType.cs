@@ -1,0 +1,8 @@
+namespace Calmezo.Connector.Modules.KeyCutterModules.Fias
+{
+    public enum KeyType
+    {
+        N,
+        D
+    }
+}

@@ -1,0 +1,7 @@
+namespace Calmezo.Connector.Modules.KeyCutterModules.IndustryStandardProtocol.Formaters
+{
+    public interface IMessageFormatter
+    {
+        string Format(string message);
+    }
+}

@@ -1,0 +1,8 @@
+namespace Calmezo.Connector.Modules.KeyCutterModules.IndustryStandardProtocol
+{
+    public enum KeyType
+    {
+        CN,
+        CC
+    }
+}

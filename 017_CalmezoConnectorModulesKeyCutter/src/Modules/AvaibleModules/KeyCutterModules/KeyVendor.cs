@@ -1,0 +1,8 @@
+namespace Calmezo.Connector.Modules.KeyCutterModules
+{
+    public enum KeyVendor
+    {
+        Unknown,
+        Salto
+    }
+}

@@ -1,0 +1,8 @@
+internal class AssemblyVersionConstants
+{
+    public const string ManualVersion = "0.1.122";
+
+    public const string FullVersion = "0.1.122.6838";
+
+    private const string AppVersionTimestamp = "6838";
+}

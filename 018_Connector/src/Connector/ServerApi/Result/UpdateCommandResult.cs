@@ -1,0 +1,6 @@
+namespace Calmezo.Connector.ServerApi.V1
+{
+    public sealed class UpdateCommandResult : ResultBase
+    {
+    }
+}

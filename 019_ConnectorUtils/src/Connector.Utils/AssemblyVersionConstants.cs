@@ -1,0 +1,7 @@
+internal class AssemblyVersionConstants
+{
+    public const string ManualVersion = "0.1.122";
+    public const string FullVersion = ManualVersion + "." + AppVersionTimestamp;
+
+    private const string AppVersionTimestamp = "6838";
+}

@@ -1,0 +1,9 @@
+namespace Calmezo.Connector
+{
+    public class ConnectorException : System.Exception
+    {
+        public ConnectorException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using System.Globalization;
+using NodaTime;
+
+namespace Calmezo
+{
+    public static class DateTimeExtensions
+    {
+        public static string ToIso8601String(this System.DateTime dateTime, bool includeDate = true, bool includeTime = true)
+        {
+            var format = (includeDate ? "yyyy-MM-dd" : "") + (includeTime ? "THH:mm:ssZ" : "");
+            return dateTime.ToString(format, CultureInfo.InvariantCulture);
+        }
+
+        public static System.DateTime FromUtc(this System.DateTime dateTimeUtc, DateTimeZone destinationTimeZone)
+        {
+            return Instant
+                .FromDateTimeUtc(dateTimeUtc)
+                .InZone(destinationTimeZone)
+                .ToDateTimeUnspecified();
+        }
+
+        public static System.DateTime ToUtc(this System.DateTime dateTime, DateTimeZone sourceTimeZone)
+        {
+            return LocalDateTime
+                .FromDateTime(dateTime)
+                .InZoneLeniently(sourceTimeZone)
+                .ToDateTimeUtc();
+        }
+    }
+}
