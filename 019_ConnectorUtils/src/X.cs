@@ -52,7 +52,7 @@ namespace Calmezo.Connector
 
         #region ForNotNull
 
-        public static void ForNotNull<T>(T obj, Action<T> action)
+        public static void ForNotNull<T>(this T obj, Action<T> action)
         {
             if (Check.IsNull(obj))
             {

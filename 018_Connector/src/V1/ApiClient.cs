@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Xml;
 using Calmezo.Connector.RestSharpEx;
-using Calmezo.Connector.Utils;
 using RestSharp;
 using RestSharp.Deserializers;
 using RestSharp.Serializers;

@@ -5,9 +5,9 @@ namespace Calmezo
 {
     public static class DateTimeExtensions
     {
-        public static string ToIso8601String(this System.DateTime dateTime, bool includeDate = true, bool includeTime = true)
+        public static string ToIso8601String(this System.DateTime dateTime, bool includeDate = true, bool includeTime = true, bool isUtc = true, bool includeMS = false)
         {
-            var format = (includeDate ? "yyyy-MM-dd" : "") + (includeTime ? "THH:mm:ssZ" : "");
+            var format = (includeDate ? "yyyy-MM-dd" : "") + (includeTime ? "THH:mm:ss" + (includeMS ? ".fff" : "") + (isUtc ? "Z" : "") : "");
             return dateTime.ToString(format, CultureInfo.InvariantCulture);
         }
 

@@ -106,12 +106,12 @@ namespace Calmezo.Connector
             return otherwise;
         }
 
-        public static bool IsNull<T>(this T t) where T : class
+        public static bool IsNull<T>(this T t)
         {
-            return t.SafeEquals(default(T));
+            return t == null;
         }
 
-        public static bool IsNotNull<T>(this T t) where T : class
+        public static bool IsNotNull<T>(this T t)
         {
             return !t.IsNull();
         }

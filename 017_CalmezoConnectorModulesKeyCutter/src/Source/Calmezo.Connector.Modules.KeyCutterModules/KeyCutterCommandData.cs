@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using NodaTime;
 using Calmezo.Connector.Modules;
-using Nmc;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json;
 

@@ -1,4 +1,3 @@
-using Nmc;
 
 namespace Calmezo.Connector.Modules.KeyCutterModules
 {

@@ -5,7 +5,6 @@ using Calmezo.Connector.ServerApi.V1.Commands;
 using NodaTime;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Nmc;
 using Calmezo.Connector.Linq;
 using Calmezo.Connector.Modules.KeyCutterModules.Testing;
 

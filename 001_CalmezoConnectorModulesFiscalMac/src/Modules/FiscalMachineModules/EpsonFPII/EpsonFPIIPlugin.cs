@@ -11,7 +11,6 @@ using Calmezo.Connector.Modules.FiscalMachineModules.EpsonFPII.Items;
 using Calmezo.Connector.Modules.FiscalMachineModules.EpsonFPII.Result;
 using Calmezo.Connector.ServerApi.V1;
 using Calmezo.Connector.ServerApi.V1.Params;
-using Calmezo.Connector.Utils;
 using Newtonsoft.Json;
 
 namespace Calmezo.Connector.Modules.FiscalMachineModules.EpsonFPII

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net.Sockets;
 using log4net;
-using Calmezo.Utils;
 
 namespace Calmezo.Connector.Modularity.Fias
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Calmezo.Utils;
 
 namespace Calmezo.Connector.Modularity.Fias
 {

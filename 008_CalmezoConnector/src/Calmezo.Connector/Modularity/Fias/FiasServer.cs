@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using log4net;
-using Calmezo.Utils;
 
 namespace Calmezo.Connector.Modularity.Fias
 {

@@ -1,5 +1,4 @@
 using System;
-using Calmezo.Utils;
 
 namespace Calmezo.Connector.Modularity.Fias
 {

@@ -7,7 +7,6 @@ using Calmezo.Connector.ServerApi.V1;
 using Calmezo.Connector.ServerApi.V1.Commands;
 using Calmezo.Connector.ServerApi.V1.Result;
 using Calmezo.Connector.Threading;
-using Calmezo.Connector.Utils.Validation;
 using NodaTime;
 using Newtonsoft.Json.Linq;
 using System;

@@ -8,7 +8,6 @@ using Calmezo.Connector.Modules.CardReaderModules.Payworks.Messages;
 using Calmezo.Connector.ServerApi.V1;
 using Calmezo.Connector.ServerApi.V1.Commands;
 using Calmezo.Connector.ServerApi.V1.Params;
-using Calmezo.Connector.Utils;
 
 namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Calmezo.Connector.Modules.CardReaderModules.Payworks.Messages;
-using Calmezo.Connector.Utils;
 using Newtonsoft.Json;
 
 namespace Calmezo.Connector.Modules.CardReaderModules.Payworks

@@ -1,4 +1,3 @@
-using Calmezo.Utils;
 using Newtonsoft.Json;
 using System;
 using System.IO;

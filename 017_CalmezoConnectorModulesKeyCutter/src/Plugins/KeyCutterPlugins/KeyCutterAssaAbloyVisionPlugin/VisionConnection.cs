@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using Calmezo.Connector.Modularity;
 using Calmezo.Connector.Modules.KeyCutterModules.AssaAbloyVision.Messages;
-using Calmezo.Connector.Utils;
 
 namespace Calmezo.Connector.Modules.KeyCutterModules.AssaAbloyVision
 {

@@ -21,7 +21,7 @@ namespace Calmezo.Connector.ServerApi.V1.Commands
         public string CreatedUtc { get; set; }
         public Creator Creator { get; set; }
         public Device Device { get; set; }
-        public object Data { get; set; }
+        public dynamic Data { get; set; }
     }
 
     public class GetAllUndoneParameters

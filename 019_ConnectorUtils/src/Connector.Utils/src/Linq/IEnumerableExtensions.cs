@@ -212,9 +212,10 @@ namespace Calmezo.Connector.Linq
 			, string separator = ""
 			, string prefix = ""
 			, string suffix = ""
-			, bool skipEmpty = false)
+			, bool skipEmpty = false
+			, bool trimItems = false)
 		{
-			var allItems = e.Defined().Select(i => Convert.ToString(i, CultureInfo.InvariantCulture));
+			var allItems = e.Defined().Select(i => Convert.ToString(i, CultureInfo.InvariantCulture)).Select(i => trimItems ? i.Trim() : i);
 
 			var filteredItems = skipEmpty
 				? allItems.Where(s => s.NonEmpty())

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
-using Calmezo.Connector.Utils;
 
 namespace Calmezo.Connector.Modules.FiscalMachineModules.EpsonFPII.Result
 {

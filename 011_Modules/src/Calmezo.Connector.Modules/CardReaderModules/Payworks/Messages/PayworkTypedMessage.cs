@@ -1,5 +1,4 @@
 using System;
-using Calmezo.Connector.Utils;
 using Newtonsoft.Json;
 
 namespace Calmezo.Connector.Modules.CardReaderModules.Payworks.Messages

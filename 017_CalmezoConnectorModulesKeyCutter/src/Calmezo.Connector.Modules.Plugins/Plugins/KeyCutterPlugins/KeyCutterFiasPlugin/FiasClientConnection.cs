@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Threading;
 using Calmezo.Connector.Modularity;
 using Calmezo.Connector.Modularity.Fias;
-using Calmezo.Connector.Utils;
 
 namespace Calmezo.Connector.Modules.KeyCutterModules.Fias
 {

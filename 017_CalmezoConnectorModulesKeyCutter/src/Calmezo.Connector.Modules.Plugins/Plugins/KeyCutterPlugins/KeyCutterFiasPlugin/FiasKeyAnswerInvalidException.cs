@@ -1,4 +1,3 @@
-using Calmezo.Connector.Utils;
 
 namespace Calmezo.Connector.Modules.KeyCutterModules.Fias
 {

@@ -5,7 +5,6 @@ using Calmezo.Connector.Modularity.Commands;
 using Calmezo.Connector.Modularity.Fias;
 using Calmezo.Connector.ServerApi.V1;
 using Calmezo.Connector.ServerApi.V1.Commands;
-using Calmezo.Connector.Utils;
 
 namespace Calmezo.Connector.Modules.KeyCutterModules.Fias
 {

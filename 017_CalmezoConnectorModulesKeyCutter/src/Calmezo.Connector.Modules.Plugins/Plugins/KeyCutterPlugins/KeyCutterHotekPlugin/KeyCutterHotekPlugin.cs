@@ -5,7 +5,6 @@ using Calmezo.Connector.Linq;
 using Calmezo.Connector.Modularity;
 using Calmezo.Connector.Modularity.Commands;
 using Calmezo.Connector.ServerApi.V1.Commands;
-using Calmezo.Connector.Utils;
 using NodaTime;
 
 namespace Calmezo.Connector.Modules.KeyCutterModules.Hotek

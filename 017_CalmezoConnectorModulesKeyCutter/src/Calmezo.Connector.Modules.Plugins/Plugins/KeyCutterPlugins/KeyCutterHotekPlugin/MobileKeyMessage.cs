@@ -1,5 +1,4 @@
 using System;
-using Calmezo.Connector.Utils;
 
 namespace Calmezo.Connector.Modules.KeyCutterModules.Hotek
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Calmezo.Connector.Utils;
 
 namespace Calmezo.Connector.Modules.KeyCutterModules.Hotek
 {

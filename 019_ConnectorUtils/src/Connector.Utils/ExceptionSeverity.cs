@@ -1,0 +1,10 @@
+namespace Calmezo.Connector
+{
+    public enum ExceptionSeverity
+    {
+        Information,
+        Warning,
+        Error,
+        Fatal
+    }
+}
