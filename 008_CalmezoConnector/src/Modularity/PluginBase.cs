@@ -30,7 +30,7 @@ namespace Calmezo.Connector.Modularity
         public abstract IEnumerable<string> SupportedDeviceTypes { get; }
         public string UniqueIdentifier { get; }
         
-        private ILog Log => LogManager.GetLogger(GetType());
+        protected ILog Log => LogManager.GetLogger(GetType());
 
         public ReadOnlyPluginCommand[] GetCommands() => processor.GetCommands()
             .Select(cmd => new ReadOnlyPluginCommand(cmd))

@@ -61,6 +61,11 @@ namespace Calmezo.Connector
         public int PortNumber { get; set; }
 
         /// <summary>
+        /// The address the FIAS server listens on.
+        /// </summary>
+        public string FiasBindAddress { get; set; }
+
+        /// <summary>
         /// Gets the client token based on the <see cref="PlatformAddress"/>.
         /// </summary>
         public string ClientToken
@@ -138,6 +143,7 @@ namespace Calmezo.Connector
             FiasProtocolUsed = false;
             FiasClientModeEnabled = false;
             PortNumber = 3333;
+            FiasBindAddress = "0.0.0.0";
         }
 
         public void LoadOrReset()
@@ -165,6 +171,7 @@ namespace Calmezo.Connector
                 FiasProtocolUsed = obj.FiasProtocolUsed;
                 FiasClientModeEnabled = obj.FiasClientModeEnabled;
                 PortNumber = obj.PortNumber;
+                FiasBindAddress = obj.FiasBindAddress ?? "0.0.0.0";
             }
         }
     }

@@ -4,5 +4,6 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Fias
     {
         AuthorizationDenied,
         AuthorizationGranted,
+        DespiteErrors,
     }
 }

@@ -68,7 +68,8 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Vingcard
             {
                 if (connection.IsAuthenticated)
                 {
-                    if (!connection.CloseConnection(out var error))
+                    Error error = null;
+                    if (!connection.CloseConnection(ref error))
                     {
                         logger.LogWarning($"Failed to close connection with session. {error.Message}\n{error.Details}");
                     }
@@ -92,7 +93,8 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Vingcard
             JToken[] jTokens = ((JArray) data.LockIds).ToArray();
             string[] lockIds = jTokens.Select(item => (string) ((JValue) item).Value).ToArray();
 
-            if (!connection.CreateConnection(out var error))
+            Error error = null;
+            if (!connection.CreateConnection(ref error))
             {
                 logger.LogWarning(error.Message);
                 return;
@@ -100,7 +102,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Vingcard
 
             // first command - encode a new card 
             var encodeNewCardCommand = new EncodeNewCardCommand(lockIds, keyCutterId, expirationDate);
-            if (!connection.ExecuteCommand(encodeNewCardCommand, out error))
+            if (!connection.ExecuteCommand(encodeNewCardCommand, ref error))
             {
                 logger.LogWarning(error.Message);
                 return;
@@ -120,7 +122,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Vingcard
             for (int x = 1; x < keyCount; x++)
             {
                 var encodeJoinerCommand = new EncodeJoinerCardCommand(lockIds, keyCutterId, expirationDate);
-                if (!connection.ExecuteCommand(encodeJoinerCommand, out error))
+                if (!connection.ExecuteCommand(encodeJoinerCommand, ref error))
                 {
                     logger.LogWarning(error.Message);
                     return;

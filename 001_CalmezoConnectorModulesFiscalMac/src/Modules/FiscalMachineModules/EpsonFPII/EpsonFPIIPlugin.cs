@@ -165,14 +165,14 @@ namespace Calmezo.Connector.Modules.FiscalMachineModules.EpsonFPII
         {
             switch (payment.SubType)
             {
-                case ServerApi.V1.PaymentType.Cash: return PaymentType.Cash;
-                case ServerApi.V1.PaymentType.CreditCard: return PaymentType.CreditCard;
-                case ServerApi.V1.PaymentType.WireTransfer: return PaymentType.CreditCard;
-                case ServerApi.V1.PaymentType.BankCharges: return PaymentType.CreditCard;
-                case ServerApi.V1.PaymentType.ExchangeRateDifference: return PaymentType.Cash;
-                case ServerApi.V1.PaymentType.ExchangeRoundingDifference: return PaymentType.Cash;
-                case ServerApi.V1.PaymentType.Cheque: return EpsonFPII.PaymentType.Cheque;
-                case ServerApi.V1.PaymentType.Other: return PaymentType.CreditCard;
+                case PaymentType.Cash: return PaymentType.Cash;
+                case PaymentType.CreditCard: return PaymentType.CreditCard;
+                case PaymentType.WireTransfer: return PaymentType.CreditCard;
+                case PaymentType.BankCharges: return PaymentType.CreditCard;
+                case PaymentType.ExchangeRateDifference: return PaymentType.Cash;
+                case PaymentType.ExchangeRoundingDifference: return PaymentType.Cash;
+                case PaymentType.Cheque: return EpsonFPII.PaymentType.Cheque;
+                case PaymentType.Other: return PaymentType.CreditCard;
                 default: throw new ConnectorException($"Payment type ({payment.SubType}) is not supported.");
             }
         }

@@ -63,6 +63,8 @@ namespace Calmezo.Connector
             set { if (value != isLoggedIn) { isLoggedIn = value; IsLoggedInChanged.Raise(this, new ValueChangeEventArgs<Boolean>(!value, value)); } }
         }
 
+        private RestApiClient PlatformClient => new RestApiClient(ConnectorSettings.Instance.GetRestPlatformAddress(), ClientToken, accessToken);
+
         public Boolean IsDownloadingCommands
         {
             get { return processingCommandsFlag > 0; }
@@ -152,7 +154,7 @@ namespace Calmezo.Connector
             {
                 try
                 {
-                    var result = restClient.SignIn(new SignInParameters(ConnectorToken, ClientToken));
+                    var result = restClient.SignIn();
 
                     if (result == null || result.AccessToken.IsEmptyOrWhitespace() || result.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                     {
@@ -221,7 +223,7 @@ namespace Calmezo.Connector
             fias.Match(
                 t =>
                 {
-                    fiasServer = new FiasServer(ConnectorSettings.Instance.PortNumber, this.Log);
+                    fiasServer = new FiasServer(ConnectorSettings.Instance.PortNumber, ConnectorSettings.Instance.FiasBindAddress, this.Log);
                     fiasServer.Start();
                 });
         }
@@ -283,13 +285,12 @@ namespace Calmezo.Connector
                 return;
             }
 
-            var command = new GetAllActiveParameters(this.accessToken, ClientToken);
             DeviceCommand[] commands = null;
 
             try
             {
                 this.Log.LogDebug("fetching active commands.");
-                var response = restClient.GetAllActive(command);
+                var response = PlatformClient.GetAllActive();
 
                 if (response != null)
                 {
@@ -447,8 +448,6 @@ namespace Calmezo.Connector
             {
                 var parameters = new UpdateCommandParameters()
                 {
-                    AccessToken = accessToken,
-                    ClientToken = ClientToken,
                     CommandId = command.Id,
                     State = command.State.ToString(),
                     Notes = command.ErrorMessage
@@ -457,7 +456,7 @@ namespace Calmezo.Connector
                 try
                 {
                     Log.LogInfo($"Updating command state on server. State: '{command.State}' CommandID: '{command.Id}'");
-                    var result = restClient.UpdateCommand(parameters);
+                    var result = PlatformClient.UpdateCommand(parameters);
 
                     if (result != null && result.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                     {

@@ -37,7 +37,7 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
 
             var command = new PluginCommand()
             {
-                State = PluginCommandState.Ready,
+                State = PluginCommandState.Received,
             };
 
             UpdatePluginCommand(command, data);
@@ -120,8 +120,8 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
             var terminalId = (string) payworkData.PaymentTerminalId;
             var creditCardTypes = (List<string>) payworksData.AcceptedCreditCardTypes.ToObject<List<string>>();
             var mode = command.ConnectionConfiguration.PlatformAddress.SafeEquals("https://www.platform.example")
-                ? ProviderMode.Live
-                : ProviderMode.Demo;
+                ? ProviderMode.LIVE
+                : ProviderMode.TEST;
 
             return new PayworksConfiguration(
                 url,

@@ -214,7 +214,7 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
             };
         }
 
-        private PreauthorizationMessage GetPreauthorizationMessage(Device device, DeviceCommand command, PayworksConfiguration configuration)
+        private PreauthorizationMessage GetPreauthorizationMessage(Messages.Device device, DeviceCommand command, PayworksConfiguration configuration)
         {
             var customerId = (string)command.Data.CustomerId;
             var amount = (decimal)command.Data.Amount.Value;
@@ -288,20 +288,20 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
 
         private void ConfirmPayment(Guid paymentId, string receiptData, string paymentGatewayId, CreditCard creditCard, ConnectionConfiguration connection)
         {
-            Log.LogInfo("[Payworks] Updating payment in Calmezo.", new { paymentId, PaymentState.Success });
+            Log.LogInfo("[Payworks] Updating payment in Calmezo.", new { paymentId, PaymentState.Charged });
 
             var api = new RestApiClient(connection.PlatformAddress, connection.ClientToken, connection.AccessToken);
 
-            api.UpdatePaymentState(new UpdatePaymentStateParameters(paymentId, PaymentState.Success, receiptData, paymentGatewayId, creditCard));
+            api.UpdatePaymentState(new UpdatePaymentStateParameters(paymentId, PaymentState.Charged, receiptData, paymentGatewayId, creditCard));
         }
 
         private void ConfirmPreauthorization(Guid id, string paymentGatewayId, CreditCard creditCard, ConnectionConfiguration connection)
         {
-            Log.LogInfo("[Payworks] Updating preauthrorization in Calmezo.", new { id, PreauthorizationState.Active });
+            Log.LogInfo("[Payworks] Updating preauthrorization in Calmezo.", new { id, PreauthorizationState.Chargeable });
 
             var api = new RestApiClient(connection.PlatformAddress, connection.ClientToken, connection.AccessToken);
 
-            api.UpdatePreauthorizationState(new UpdatePreauthorizationtStateParameters(id, PreauthorizationState.Active, paymentGatewayId, creditCard));
+            api.UpdatePreauthorizationState(new UpdatePreauthorizationtStateParameters(id, PreauthorizationState.Chargeable, paymentGatewayId, creditCard));
         }
 
         private void Send(WebSocket socket, PayworkMessage message)

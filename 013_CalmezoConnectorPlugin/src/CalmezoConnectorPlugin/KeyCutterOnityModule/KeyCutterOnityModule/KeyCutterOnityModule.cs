@@ -6,9 +6,9 @@ using NodaTime;
 using System;
 using System.Linq;
 
-namespace Calmezo.Connector.Modules.KeyCutterOnityModule
+namespace Calmezo.Connector.Modules.KeyCutterModules.Onity
 {
-    public class KeyCutterOnityModule : PluginBase
+    public class KeyCutterOnityModule : KeyCutterPlugin
     {
         public const string KeyCutterDeviceType = "OnityKeyCutter";
 
@@ -17,19 +17,17 @@ namespace Calmezo.Connector.Modules.KeyCutterOnityModule
         [Plugin]
         public static KeyCutterOnityModule Default => Instance;
 
-        public override string UniqueIdentifier => "{46254FF2-C21E-4BAD-8CC1-2B254315C728}";
+        public KeyCutterOnityModule() : base(KeyCutterDeviceType, "{46254FF2-C21E-4BAD-8CC1-2B254315C728}") { }
 
-        public override string DisplayName => "Key cutter Onity";
+        public string DisplayName => "Key cutter Onity";
 
-        public override string Description => "Can control key cutters from Onity.";
+        public string Description => "Can control key cutters from Onity.";
 
-        public override string DisplayVersion => "0.1";
-
-        public override string[] SupportedDeviceTypes => new[] { KeyCutterDeviceType };
+        public string DisplayVersion => "0.1";
 
         protected override PluginCommand CreatePluginCommand(object commandData)
         {
-            Check.ThrowIfArgIsNull(commandData, nameof(commandData));
+            Connector.Check.ThrowIfArgIsNull(commandData, nameof(commandData));
 
             var v1Data = (DeviceCommand)commandData;
             PluginCommand command = new PluginCommand { State = PluginCommandState.Pending };
@@ -39,7 +37,7 @@ namespace Calmezo.Connector.Modules.KeyCutterOnityModule
             return command;
         }
 
-        protected override void ProcessCommand(PluginCommand command)
+        protected override void ProcessKeyCutterCommand(PluginCommand command)
         {
             this.Log.Info($"OnityCard. CommandID: {command.Id}");
 
@@ -76,8 +74,8 @@ namespace Calmezo.Connector.Modules.KeyCutterOnityModule
 
         private void UpdatePluginCommand(PluginCommand command, DeviceCommand data)
         {
-            Check.ThrowIfArgIsNull(command, "command");
-            Check.ThrowIfArgIsNull(data, "v1Data");
+            Connector.Check.ThrowIfArgIsNull(command, "command");
+            Connector.Check.ThrowIfArgIsNull(data, "v1Data");
 
             command.InputData = data;
 

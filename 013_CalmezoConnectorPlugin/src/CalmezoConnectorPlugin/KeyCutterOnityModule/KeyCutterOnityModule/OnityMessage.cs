@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 
-namespace Calmezo.Connector.Modules.KeyCutterOnityModule
+namespace Calmezo.Connector.Modules.KeyCutterModules.Onity
 {
     public sealed class OnityMessage
     {

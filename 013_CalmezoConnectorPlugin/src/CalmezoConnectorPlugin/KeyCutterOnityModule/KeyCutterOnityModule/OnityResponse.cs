@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Text;
 
-namespace Calmezo.Connector.Modules.KeyCutterOnityModule
+namespace Calmezo.Connector.Modules.KeyCutterModules.Onity
 {
     public sealed class OnityResponse
     {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using Calmezo.Connector.ServerApi.Stubs;
 using log4net;
 
 namespace Calmezo.Connector.Modules.KeyCutterModules.Vingcard

@@ -96,7 +96,7 @@ namespace Calmezo.Connector.IO
 			return false;
 		}
 
-		public static void DeleteFileIfExists(string filePath)
+		public static void DeleteFileIfExists(this string filePath)
 		{
 			if (!File.Exists(filePath))
 			{
