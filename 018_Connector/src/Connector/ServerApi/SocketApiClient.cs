@@ -66,7 +66,7 @@ namespace Calmezo.Connector.ServerApi.V1
                         AccessToken.IfDefined(t => client.SetCookie(new WebSocketSharp.Net.Cookie("AccessToken", t)));
                         ClientToken.IfDefined(t => client.SetCookie(new WebSocketSharp.Net.Cookie("ClientToken", t)));
 
-                        client.SslConfiguration.EnabledSslProtocols = System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12;
+                        if (client.IsSecure) client.SslConfiguration.EnabledSslProtocols = System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12;
 
                         SubscribeClient(client);
                         client.Connect();
