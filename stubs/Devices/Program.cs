@@ -1,0 +1,29 @@
+// Starts a device stand-in: DeviceStandins epson PORT | payworks PORT SCHEME DECLINE_ABOVE TERMINAL...
+using System;
+using System.Linq;
+using System.Threading;
+
+namespace Calmezo.Standins
+{
+    static class Program
+    {
+        static void Main(string[] args)
+        {
+            var port = int.Parse(args[1]);
+            if (args[0] == "epson")
+            {
+                var epson = new EpsonStandin(port);
+                epson.Start();
+                Console.WriteLine($"Epson FP II stand-in on {epson.Url}");
+            }
+            else
+            {
+                var payworks = new PayworksStandin(port, args[2], decimal.Parse(args[3]), args.Skip(4).ToArray());
+                payworks.Start();
+                Console.WriteLine($"Payworks gateway stand-in on {payworks.Url}");
+            }
+
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+}
