@@ -52,7 +52,9 @@ namespace Calmezo.Connector.Modules.PrintingModule
 
             string printerName = (string)data.PrinterName;
 
-            var printerSettings = new PrinterSettings {PrinterName = printerName};
+            var printerSettings = new PrinterSettings();
+            try { printerSettings.PrinterName = printerName; }
+            catch (NullReferenceException) { /* Mono throws for a printer CUPS doesn't know; IsValid answers false below. */ }
 
             if (!printerSettings.IsValid)
             {
