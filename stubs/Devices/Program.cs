@@ -1,4 +1,4 @@
-// Starts a device stand-in: DeviceStandins epson PORT | payworks PORT SCHEME DECLINE_ABOVE TERMINAL...
+// Starts a device stand-in: DeviceStandins epson PORT | payworks PORT SCHEME DECLINE_ABOVE TERMINAL... | store PORT PACKAGE_DIR
 using System;
 using System.Linq;
 using System.Threading;
@@ -15,6 +15,12 @@ namespace Calmezo.Standins
                 var epson = new EpsonStandin(port);
                 epson.Start();
                 Console.WriteLine($"Epson FP II stand-in on {epson.Url}");
+            }
+            else if (args[0] == "store")
+            {
+                var store = new UpdateStoreStandin(port, args[2]);
+                store.Start();
+                Console.WriteLine($"update store stand-in on {store.Address}");
             }
             else
             {

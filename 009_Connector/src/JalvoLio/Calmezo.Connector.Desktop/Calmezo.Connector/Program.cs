@@ -38,8 +38,8 @@ namespace Calmezo.Connector
             broker.Init();
 
             var updates = new AutoUpdateManager();
-            updates.Installer.ApplicationRootDirectoryPath = InstallationDirectory.GetApplicationRootDirectory();
             updates.Installer.DownloadDirectoryPath = IOHelper.GetTempPath("Calmezo.Connector", "Download");
+            updates.FeedDownloader.RequestCheckForUpdate();
 
             ListenToWatcher();
         }

@@ -14,11 +14,17 @@ namespace Calmezo.Connector.Autoupdate
         public string PlatformAddress { get; set; }
         public string ApiName { get; set; }
 
+        /// <summary>
+        /// The update store's address: the app setting UpdateStoreAddress, else the production store.
+        /// </summary>
+        public static string DefaultPlatformAddress { get; set; } =
+            System.Configuration.ConfigurationManager.AppSettings["UpdateStoreAddress"] ?? "https://store.example/";
+
         public static ApiClient Create()
         {
             return new ApiClient
             {
-                PlatformAddress = "https://store.example/",
+                PlatformAddress = DefaultPlatformAddress,
                 ApiName = "Package/Connector"
             };
         }
