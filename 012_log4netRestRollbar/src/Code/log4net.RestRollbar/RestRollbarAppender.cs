@@ -14,7 +14,7 @@ namespace Calmezo.Connector.log4net.RestRollbar
 				AccessToken = this.AccessToken
 			};
 			var level = loggingEvent.Level.IfDefined(l => l.Name);
-			var exceptionFingerprint = loggingEvent.ExceptionObject.IfDefined(e => e.GetFingerprint().ToString());
+			var exceptionFingerprint = loggingEvent.ExceptionObject.IfDefined(e => e.GetFingerprint()?.ToString());
 			var logFingerPrint = (loggingEvent.MessageObject as LogMessage).IfDefined(m => m.FingerPrint);
 			var fingerprint = logFingerPrint.OrIfEmpty(() => exceptionFingerprint);
 			var message = base.RenderLoggingEvent(loggingEvent);
