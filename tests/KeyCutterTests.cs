@@ -7,6 +7,7 @@ using Calmezo.Connector.Modules.KeyCutterModules.AssaAbloyVision;
 using Calmezo.Connector.Modules.KeyCutterModules.Fias;
 using Calmezo.Connector.Modules.KeyCutterModules.Hotek;
 using Calmezo.Connector.Modules.KeyCutterModules.Onity;
+using Calmezo.Connector.Modules.KeyCutterModules.Vingcard;
 using Calmezo.Standins;
 using Newtonsoft.Json;
 using Xunit;
@@ -44,6 +45,30 @@ namespace Calmezo.Connector.Tests
                 var refused = PluginRun.Run(new KeyCutterAssaAbloyVisionPlugin(), "AssaAbloyVisionKeyCutter", KeyData(vision.Port, "999"));
                 Assert.Equal(PluginCommandState.Error, refused.State);
                 Assert.Equal(KeyCutterMessages.SpaceDoesNotExistInLockSoftwareErrorMessage.Get(), refused.ErrorMessage);
+            }
+        }
+
+        [Fact]
+        public void VisiOnlineEncodesANewCardThenJoinersOverASignedSession()
+        {
+            using (var visionline = new VisiOnlineStandin(Ports.Free(), "connector", "secret", "7") { Output = l => { } })
+            {
+                visionline.Start();
+                object Data(string encoder) => new
+                {
+                    ApiUrl = visionline.ApiUrl, UserName = "connector", Password = "secret", KeyCutterId = encoder, KeyCount = 2,
+                    EndUtc = "2026-12-12T09:00:00Z", LockIds = new[] { "101" }, KeyCutterData = "{}"
+                };
+
+                var made = PluginRun.Run(new VingcardPlugin(), "VisiOnlineKeyCutter", Data("7"));
+                Assert.Equal(PluginCommandState.Processed, made.State);
+                var calls = visionline.Calls.Select(c => c.Split('?')[0]).ToArray();
+                Assert.Equal(new[] { "POST /api/sessions", "POST /api/cards", "POST /api/cards" }, calls.Take(3));
+                Assert.StartsWith("DELETE /api/sessions/", calls[3]);
+
+                var refused = PluginRun.Run(new VingcardPlugin(), "VisiOnlineKeyCutter", Data("8"));
+                Assert.Equal(PluginCommandState.Error, refused.State);
+                Assert.Contains("Encoder 8 not found.", refused.ErrorMessage);
             }
         }
 

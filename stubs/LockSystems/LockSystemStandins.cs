@@ -154,10 +154,18 @@ namespace Calmezo.Standins
 
     static class Program
     {
-        // LockSystemStandins vision|onity|hotek|fias PORT ROOM...
+        // LockSystemStandins vision|onity|hotek|fias PORT ROOM... | visionline PORT USER PASSWORD ENCODER...
         static void Main(string[] args)
         {
             var port = int.Parse(args[1]);
+            if (args[0] == "visionline")
+            {
+                var visionline = new VisiOnlineStandin(port, args[2], args[3], args.Skip(4).ToArray());
+                visionline.Start();
+                Console.WriteLine($"VisiOnline stand-in on {visionline.ApiUrl}");
+                Thread.Sleep(Timeout.Infinite);
+            }
+
             var rooms = args.Skip(2).ToArray();
             TcpStandin standin;
             switch (args[0])
