@@ -153,6 +153,26 @@ namespace Calmezo.Connector.Tests
         }
 
         [Fact]
+        public void FiasServerModeCarriesKeyRequestsToTheConnectedLockSystem()
+        {
+            var port = Ports.Free();
+            var server = new Modularity.Fias.FiasServer(port, "127.0.0.1");
+            server.Start();
+            using (var lockSystem = new FiasLockSystemClientStandin("101") { Output = l => { } })
+            {
+                lockSystem.Connect("127.0.0.1", port);
+                Assert.True(X.BusyWait(TimeSpan.FromSeconds(5), () => lockSystem.Received.Any(m => m.StartsWith("LA|"))));
+
+                var made = PluginRun.Run(new FiasPlugin(), "FiasProtocol", KeyData(port, "101"), server);
+                Assert.True(made != null, string.Join(" / ", lockSystem.Received));
+                Assert.Equal(PluginCommandState.Processed, made.State);
+                Assert.Contains(lockSystem.Received, m => m.StartsWith("KR|K#1|") && m.Contains("|RN101|"));
+            }
+
+            server.Stop();
+        }
+
+        [Fact]
         public void VisionAndOnityResponseCodesAreRead()
         {
             Assert.Equal("R", new VisionResponse(new byte[] { 0x02, (byte)'0', (byte)'0', (byte)'R', 0x03 }).ResponseCode);

@@ -152,20 +152,82 @@ namespace Calmezo.Standins
         }
     }
 
+    /// <summary>
+    /// A FIAS lock system as the client of the connector's FIAS server (server mode): it connects, sends LS,
+    /// and answers each KR it receives with a KA as <see cref="FiasLockSystemStandin"/> does.
+    /// </summary>
+    public class FiasLockSystemClientStandin : IDisposable
+    {
+        readonly FiasLockSystemStandin answers;
+        readonly TcpClient client = new TcpClient();
+
+        public FiasLockSystemClientStandin(params string[] knownRooms)
+        {
+            answers = new FiasLockSystemStandin(0, knownRooms);
+        }
+
+        public List<string> Received { get; } = new List<string>();
+        public Action<string> Output { get; set; } = Console.WriteLine;
+
+        public void Connect(string host, int port)
+        {
+            client.Connect(host, port);
+            var stream = client.GetStream();
+            var linkStart = Encoding.ASCII.GetBytes($"\x02LS|DA{DateTime.Now:yyMMdd}|TI{DateTime.Now:HHmmss}|\x03\r");
+            stream.Write(linkStart, 0, linkStart.Length);
+            new Thread(() => Serve(stream)) { IsBackground = true }.Start();
+        }
+
+        public void Dispose() => client.Close();
+
+        void Serve(NetworkStream stream)
+        {
+            var buffer = new byte[4096];
+            try
+            {
+                int read;
+                while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    foreach (var message in Encoding.ASCII.GetString(buffer, 0, read).Split(new[] { '\x03' }, StringSplitOptions.RemoveEmptyEntries))
+                    {
+                        var text = message.Trim('\x02', '\r', '\0');
+                        if (text.Length == 0) continue;
+                        lock (Received) Received.Add(text);
+                        Output($"FIAS lock system received: {text}");
+                        if (text.StartsWith("KR|"))
+                        {
+                            var answer = Encoding.ASCII.GetBytes(answers.KeyAnswer(text));
+                            stream.Write(answer, 0, answer.Length);
+                        }
+                    }
+                }
+            }
+            catch (Exception) { }
+        }
+    }
+
     static class Program
     {
-        // LockSystemStandins vision|onity|hotek|fias PORT ROOM... | visionline PORT USER PASSWORD ENCODER...
+        // LockSystemStandins vision|onity|hotek|fias PORT ROOM... | visionline PORT USER PASSWORD ENCODER... | fias-client HOST PORT ROOM...
         static void Main(string[] args)
         {
-            var port = int.Parse(args[1]);
+            if (args[0] == "fias-client")
+            {
+                var lockSystem = new FiasLockSystemClientStandin(args.Skip(3).ToArray());
+                lockSystem.Connect(args[1], int.Parse(args[2]));
+                Console.WriteLine($"FIAS lock system connected to {args[1]}:{args[2]}");
+                Thread.Sleep(Timeout.Infinite);
+            }
+
             if (args[0] == "visionline")
             {
-                var visionline = new VisiOnlineStandin(port, args[2], args[3], args.Skip(4).ToArray());
+                var visionline = new VisiOnlineStandin(int.Parse(args[1]), args[2], args[3], args.Skip(4).ToArray());
                 visionline.Start();
                 Console.WriteLine($"VisiOnline stand-in on {visionline.ApiUrl}");
                 Thread.Sleep(Timeout.Infinite);
             }
 
+            var port = int.Parse(args[1]);
             var rooms = args.Skip(2).ToArray();
             TcpStandin standin;
             switch (args[0])

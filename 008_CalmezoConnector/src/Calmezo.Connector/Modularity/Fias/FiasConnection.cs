@@ -11,6 +11,8 @@ namespace Calmezo.Connector.Modularity.Fias
     public class FiasConnection
     {
         private static readonly Int32 BufferSize = 1024;
+        private static readonly TimeSpan AnswerTimeout = TimeSpan.FromMinutes(1);
+        private readonly System.Collections.Concurrent.BlockingCollection<String> answers = new System.Collections.Concurrent.BlockingCollection<String>();
 
         /// <summary>
         /// Initializes a new instance of the <see cref="FiasConnection"/> class.
@@ -53,6 +55,21 @@ namespace Calmezo.Connector.Modularity.Fias
                 }
             }
         }
+
+        /// <summary>
+        /// Waits for a message that the server received and did not answer itself, such as a key answer.
+        /// </summary>
+        public String ReadAnswer()
+        {
+            if (!this.answers.TryTake(out var message, AnswerTimeout))
+            {
+                throw new ConnectorException("No answer from the FIAS client.");
+            }
+
+            return message;
+        }
+
+        internal void AddAnswer(String message) => this.answers.Add(message);
 
         /// <summary>
         /// Sends the message through socket.

@@ -168,6 +168,11 @@ namespace Calmezo.Connector.Modularity.Fias
                 // Fias client says hello, we need send answer that we are connected
                 connection.Send(new FiasStayAliveMessage().GetValue());
             }
+            else if (!typeMessage.IsControll)
+            {
+                // The plugin that sent the request waits for this answer.
+                connection.AddAnswer(responseMessage);
+            }
 
             if (connectionSocket.Connected)
             {

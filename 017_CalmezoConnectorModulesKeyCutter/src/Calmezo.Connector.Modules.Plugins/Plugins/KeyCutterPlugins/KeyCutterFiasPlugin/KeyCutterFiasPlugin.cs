@@ -89,7 +89,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Fias
                 throw new ConnectionException("Application is temporarily disconnected. Try create command again.");
             }
 
-            var stringValue = connection.Read();
+            var stringValue = connection.ReadAnswer();
             logger.LogInfo("Response received.", new { Message = stringValue });
 
             var typedFiasMessage = new TypedFiasMessage(stringValue);
