@@ -165,6 +165,10 @@ namespace Calmezo.Connector.Tests
                 Assert.True(File.Exists(Path.Combine(root, "v_0.1.123.1_backup0", "old.txt")));
                 Assert.False(Directory.Exists(Path.Combine(root, "v_0.1.122.7000")));
             }
+
+            // The installer names a package's folder by its watcher's product version: the built one must read as a version.
+            var built = Path.Combine(Path.GetDirectoryName(typeof(AutoUpdateTests).Assembly.Location), "CalmezoConnectorWatcher.exe");
+            Assert.Equal(new Version("0.1.122.6838"), FileVersionInfo.GetVersionInfo(built).ProductVersion.ToVersion());
         }
     }
 }

@@ -73,7 +73,7 @@ namespace Calmezo.Standins
 
         void Handle(string path, string body, WebSocketSharp.Net.HttpListenerResponse response)
         {
-            var request = body.Length > 0 ? JObject.Parse(body) : new JObject();
+            var request = body.TrimStart().StartsWith("{") ? JObject.Parse(body) : new JObject();
             lock (syncRoot)
             {
                 Calls.Add(new KeyValuePair<string, JObject>(path, request));
