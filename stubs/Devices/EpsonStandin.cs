@@ -12,48 +12,21 @@ using System.Xml.Linq;
 
 namespace Calmezo.Standins
 {
-    public class EpsonStandin : IDisposable
+    public class EpsonStandin : HttpStandin
     {
-        readonly HttpListener listener = new HttpListener();
         int receiptNumber;
 
-        public EpsonStandin(int port, int zReportNumber = 1)
+        public EpsonStandin(int port, int zReportNumber = 1) : base(port)
         {
-            Port = port;
             ZReportNumber = zReportNumber;
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         }
 
-        public int Port { get; }
         public int ZReportNumber { get; }
         public string Url => $"http://127.0.0.1:{Port}/cgi-bin/fpmate.cgi";
         public List<XElement> Receipts { get; } = new List<XElement>();
-        public Action<string> Output { get; set; } = Console.WriteLine;
 
-        public void Start()
-        {
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
-        }
-
-        public void Dispose() => listener.Close();
-
-        void Serve()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); }
-                catch (Exception) { return; }
-
-                var answer = context.Request.HttpMethod == "POST" ? Answer(new StreamReader(context.Request.InputStream).ReadToEnd()) : "";
-                var data = Encoding.UTF8.GetBytes(answer);
-                context.Response.ContentType = "text/xml";
-                context.Response.ContentLength64 = data.Length;
-                context.Response.OutputStream.Write(data, 0, data.Length);
-                context.Response.Close();
-            }
-        }
+        protected override Tuple<int, string, byte[]> Answer(HttpListenerRequest request, string body) =>
+            Tuple.Create(200, "text/xml", Encoding.UTF8.GetBytes(request.HttpMethod == "POST" ? Answer(body) : ""));
 
         string Answer(string request)
         {

@@ -10,61 +10,33 @@ using Newtonsoft.Json;
 
 namespace Calmezo.Standins
 {
-    public class UpdateStoreStandin : IDisposable
+    public class UpdateStoreStandin : HttpStandin
     {
-        readonly HttpListener listener = new HttpListener();
-
-        public UpdateStoreStandin(int port, string packageDirectory)
+        public UpdateStoreStandin(int port, string packageDirectory) : base(port)
         {
-            Port = port;
             PackageDirectory = packageDirectory;
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         }
 
-        public int Port { get; }
         public string PackageDirectory { get; }
         public string Address => $"http://127.0.0.1:{Port}";
-        public Action<string> Output { get; set; } = Console.WriteLine;
 
-        public void Start()
+        protected override Tuple<int, string, byte[]> Answer(HttpListenerRequest request, string body)
         {
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
-        }
-
-        public void Dispose() => listener.Close();
-
-        void Serve()
-        {
-            while (listener.IsListening)
+            var segments = request.Url.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            Output($"update store: GET {request.Url.AbsolutePath}");
+            if (segments.LastOrDefault() == "Versions")
             {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); }
-                catch (Exception) { return; }
-
-                var segments = context.Request.Url.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                Output($"update store: GET {context.Request.Url.AbsolutePath}");
-                byte[] data = null;
-                if (segments.LastOrDefault() == "Versions")
-                {
-                    var packages = Directory.GetFiles(PackageDirectory, "*.zip")
-                        .Select(f => new { version = Path.GetFileNameWithoutExtension(f), changelog = $"Version {Path.GetFileNameWithoutExtension(f)}" });
-                    data = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(packages));
-                    context.Response.ContentType = "application/json";
-                }
-                else if (segments.LastOrDefault() == "Data" && segments.Length >= 2)
-                {
-                    var file = Path.Combine(PackageDirectory, Path.GetFileName(segments[segments.Length - 2]) + ".zip");
-                    data = File.Exists(file) ? File.ReadAllBytes(file) : null;
-                    context.Response.ContentType = "application/zip";
-                }
-
-                context.Response.StatusCode = data == null ? 404 : 200;
-                data = data ?? new byte[0];
-                context.Response.ContentLength64 = data.Length;
-                context.Response.OutputStream.Write(data, 0, data.Length);
-                context.Response.Close();
+                var packages = Directory.GetFiles(PackageDirectory, "*.zip")
+                    .Select(f => new { version = Path.GetFileNameWithoutExtension(f), changelog = $"Version {Path.GetFileNameWithoutExtension(f)}" });
+                return Tuple.Create(200, "application/json", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(packages)));
             }
+
+            var file = segments.LastOrDefault() == "Data" && segments.Length >= 2
+                ? Path.Combine(PackageDirectory, Path.GetFileName(segments[segments.Length - 2]) + ".zip")
+                : null;
+            return File.Exists(file)
+                ? Tuple.Create(200, "application/zip", File.ReadAllBytes(file))
+                : Tuple.Create(404, "application/zip", new byte[0]);
         }
     }
 }

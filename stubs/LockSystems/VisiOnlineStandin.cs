@@ -14,59 +14,31 @@ using Newtonsoft.Json.Linq;
 
 namespace Calmezo.Standins
 {
-    public class VisiOnlineStandin : IDisposable
+    public class VisiOnlineStandin : HttpStandin
     {
-        readonly HttpListener listener = new HttpListener();
         readonly Dictionary<string, string> sessions = new Dictionary<string, string>();
 
-        public VisiOnlineStandin(int port, string username, string password, params string[] encoders)
+        public VisiOnlineStandin(int port, string username, string password, params string[] encoders) : base(port, "/api/")
         {
-            Port = port;
             Username = username;
             Password = password;
             Encoders = new HashSet<string>(encoders);
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/api/");
         }
 
-        public int Port { get; }
         public string Username { get; }
         public string Password { get; }
         public HashSet<string> Encoders { get; }
         public string ApiUrl => $"http://127.0.0.1:{Port}/api";
         public List<string> Calls { get; } = new List<string>();
-        public Action<string> Output { get; set; } = Console.WriteLine;
 
-        public void Start()
+        protected override Tuple<int, string, byte[]> Answer(HttpListenerRequest request, string body)
         {
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
-        }
+            var call = $"{request.HttpMethod} {request.Url.PathAndQuery}";
+            lock (Calls) Calls.Add(call);
+            Output($"visionline: {call}");
 
-        public void Dispose() => listener.Close();
-
-        void Serve()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); }
-                catch (Exception) { return; }
-
-                var request = context.Request;
-                var body = new StreamReader(request.InputStream).ReadToEnd();
-                var call = $"{request.HttpMethod} {request.Url.PathAndQuery}";
-                lock (Calls) Calls.Add(call);
-                Output($"visionline: {call}");
-
-                int status;
-                var answer = Answer(request, body, out status);
-                var data = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(answer));
-                context.Response.StatusCode = status;
-                context.Response.ContentType = "application/json";
-                context.Response.ContentLength64 = data.Length;
-                context.Response.OutputStream.Write(data, 0, data.Length);
-                context.Response.Close();
-            }
+            var answer = Answer(request, body, out var status);
+            return Tuple.Create(status, "application/json", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(answer)));
         }
 
         object Answer(HttpListenerRequest request, string body, out int status)
