@@ -64,6 +64,9 @@ namespace Calmezo.Connector.Tests
 
             platform.AddCommands(new JArray(Command("pushed", "Probe")));
             Assert.True(Eventually(() => platform.StateOf("pushed") == "Processed"));
+
+            Assert.True(broker.PingWebsocket(out var pingError), pingError?.Message);
+            Assert.True(Eventually(() => platform.Calls.Any(c => c.Key == "/ws/connector" && (string)c.Value["Type"] == "Ping")));
         }
 
         [Fact]

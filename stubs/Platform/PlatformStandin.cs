@@ -38,8 +38,13 @@ namespace Calmezo.Standins
         public string AccessToken { get; private set; }
         public string Address => $"http://127.0.0.1:{server.Port}";
 
-        /// <summary>Every call received: path and JSON body.</summary>
-        public List<KeyValuePair<string, JObject>> Calls { get; } = new List<KeyValuePair<string, JObject>>();
+        readonly List<KeyValuePair<string, JObject>> calls = new List<KeyValuePair<string, JObject>>();
+
+        /// <summary>A copy of every call received so far: path and JSON body (socket messages under /ws/connector).</summary>
+        public List<KeyValuePair<string, JObject>> Calls
+        {
+            get { lock (syncRoot) return calls.ToList(); }
+        }
 
         public Action<string> Output { get; set; } = Console.WriteLine;
 
@@ -76,7 +81,7 @@ namespace Calmezo.Standins
             var request = body.TrimStart().StartsWith("{") ? JObject.Parse(body) : new JObject();
             lock (syncRoot)
             {
-                Calls.Add(new KeyValuePair<string, JObject>(path, request));
+                calls.Add(new KeyValuePair<string, JObject>(path, request));
             }
 
             var token = (string)request["AccessToken"];
@@ -170,7 +175,12 @@ namespace Calmezo.Standins
 
             protected override void OnOpen() => Platform.Print("socket connected");
 
-            protected override void OnMessage(MessageEventArgs e) => Platform.Print("socket: " + (string)JObject.Parse(e.Data)["Type"]);
+            protected override void OnMessage(MessageEventArgs e)
+            {
+                var message = JObject.Parse(e.Data);
+                lock (Platform.syncRoot) Platform.calls.Add(new KeyValuePair<string, JObject>("/ws/connector", message));
+                Platform.Print("socket: " + (string)message["Type"]);
+            }
         }
     }
 }
