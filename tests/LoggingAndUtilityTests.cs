@@ -13,6 +13,7 @@ using Calmezo.Connector.Modularity.Reporters.LogEntries;
 using Calmezo.Connector.RestRollbar;
 using Calmezo.Connector.Security;
 using Calmezo.Connector.Threading;
+using Calmezo.Standins;
 using log4net;
 using log4net.Appender;
 using log4net.Config;
@@ -23,32 +24,13 @@ using Xunit;
 namespace Calmezo.Connector.Tests
 {
     /// <summary>An HTTP listener on 127.0.0.1 keeping the bodies posted to it.</summary>
-    sealed class PostListener : IDisposable
+    sealed class PostListener : HttpStandin
     {
-        readonly HttpListener listener = new HttpListener();
-
-        public PostListener()
+        public PostListener() : base(Ports.Free())
         {
-            Port = Ports.Free();
-            listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
-            listener.Start();
-            new Thread(() =>
-            {
-                while (listener.IsListening)
-                {
-                    try
-                    {
-                        var context = listener.GetContext();
-                        lock (Posts) Posts.Add(Tuple.Create(context.Request.Url.AbsolutePath, new StreamReader(context.Request.InputStream).ReadToEnd()));
-                        context.Response.StatusCode = 200;
-                        context.Response.Close();
-                    }
-                    catch (Exception) { return; }
-                }
-            }) { IsBackground = true }.Start();
+            Start();
         }
 
-        public int Port { get; }
         public List<Tuple<string, string>> Posts { get; } = new List<Tuple<string, string>>();
 
         public Tuple<string, string>[] WaitFor(int count)
@@ -57,7 +39,11 @@ namespace Calmezo.Connector.Tests
             lock (Posts) return Posts.ToArray();
         }
 
-        public void Dispose() => listener.Close();
+        protected override Tuple<int, string, byte[]> Answer(HttpListenerRequest request, string body)
+        {
+            lock (Posts) Posts.Add(Tuple.Create(request.Url.AbsolutePath, body));
+            return Tuple.Create(200, "text/plain", new byte[0]);
+        }
     }
 
     public class LoggingTests

@@ -1,4 +1,4 @@
-// Starts a device stand-in: DeviceStandins epson PORT | payworks PORT SCHEME DECLINE_ABOVE TERMINAL... | store PORT PACKAGE_DIR
+// Starts a device stand-in: DeviceStandins epson PORT | payworks PORT SCHEME DECLINE_ABOVE TERMINAL... | store PORT PACKAGE_DIR | visionline PORT USER PASSWORD ENCODER...
 using System;
 using System.Linq;
 using System.Threading;
@@ -21,6 +21,12 @@ namespace Calmezo.Standins
                 var store = new UpdateStoreStandin(port, args[2]);
                 store.Start();
                 Console.WriteLine($"update store stand-in on {store.Address}");
+            }
+            else if (args[0] == "visionline")
+            {
+                var visionline = new VisiOnlineStandin(port, args[2], args[3], args.Skip(4).ToArray());
+                visionline.Start();
+                Console.WriteLine($"VisiOnline stand-in on {visionline.ApiUrl}");
             }
             else
             {

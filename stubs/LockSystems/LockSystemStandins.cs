@@ -208,7 +208,7 @@ namespace Calmezo.Standins
 
     static class Program
     {
-        // LockSystemStandins vision|onity|hotek|fias PORT ROOM... | visionline PORT USER PASSWORD ENCODER... | fias-client HOST PORT ROOM...
+        // LockSystemStandins vision|onity|hotek|fias PORT ROOM... | fias-client HOST PORT ROOM...
         static void Main(string[] args)
         {
             if (args[0] == "fias-client")
@@ -216,14 +216,6 @@ namespace Calmezo.Standins
                 var lockSystem = new FiasLockSystemClientStandin(args.Skip(3).ToArray());
                 lockSystem.Connect(args[1], int.Parse(args[2]));
                 Console.WriteLine($"FIAS lock system connected to {args[1]}:{args[2]}");
-                Thread.Sleep(Timeout.Infinite);
-            }
-
-            if (args[0] == "visionline")
-            {
-                var visionline = new VisiOnlineStandin(int.Parse(args[1]), args[2], args[3], args.Skip(4).ToArray());
-                visionline.Start();
-                Console.WriteLine($"VisiOnline stand-in on {visionline.ApiUrl}");
                 Thread.Sleep(Timeout.Infinite);
             }
 

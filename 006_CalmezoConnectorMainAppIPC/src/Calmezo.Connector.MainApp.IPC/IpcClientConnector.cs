@@ -68,6 +68,6 @@ namespace Calmezo.Connector.MainApp.IPC
         }
 
         private NamedPipeClientStream pipe;
-        private static readonly string DefaultNamedPipeName = "DefaultIpcClient";
+        public const string DefaultNamedPipeName = "DefaultIpcClient";
     }
 }

@@ -22,6 +22,7 @@ namespace Calmezo.Connector
 
         private const string DefaultPlatformAddress = "https://platform.example";
         private const string DefaultClientToken = "Put the testing ClientToken here.";
+        private const string DefaultFiasBindAddress = "0.0.0.0";
 
         /// <summary>
         /// The Eic token for of the property for which to run the Connector.
@@ -143,7 +144,7 @@ namespace Calmezo.Connector
             FiasProtocolUsed = false;
             FiasClientModeEnabled = false;
             PortNumber = 3333;
-            FiasBindAddress = "0.0.0.0";
+            FiasBindAddress = DefaultFiasBindAddress;
         }
 
         public void LoadOrReset()
@@ -171,7 +172,7 @@ namespace Calmezo.Connector
                 FiasProtocolUsed = obj.FiasProtocolUsed;
                 FiasClientModeEnabled = obj.FiasClientModeEnabled;
                 PortNumber = obj.PortNumber;
-                FiasBindAddress = obj.FiasBindAddress ?? "0.0.0.0";
+                FiasBindAddress = obj.FiasBindAddress ?? DefaultFiasBindAddress;
             }
         }
     }

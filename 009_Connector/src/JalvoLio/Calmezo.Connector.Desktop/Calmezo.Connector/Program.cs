@@ -7,6 +7,7 @@ using System.Linq;
 using Calmezo.Connector.IO;
 using Calmezo.Connector.Linq;
 using Calmezo.Connector.Autoupdate;
+using Calmezo.Connector.MainApp.IPC;
 using Calmezo.Connector.Modularity;
 using log4net;
 using log4net.Config;
@@ -19,7 +20,6 @@ namespace Calmezo.Connector
     internal static class Program
     {
         public const string RestartApplicationMessage = "RestartApplication";
-        public const string WatcherPipeName = "DefaultIpcClient";
 
         private static readonly ILog Log = LogManager.GetLogger(typeof(Program));
 
@@ -61,7 +61,7 @@ namespace Calmezo.Connector
         {
             while (true)
             {
-                using (var pipe = new NamedPipeServerStream(WatcherPipeName, PipeDirection.InOut, 1))
+                using (var pipe = new NamedPipeServerStream(IpcClientConnector.DefaultNamedPipeName, PipeDirection.InOut, 1))
                 {
                     pipe.WaitForConnection();
                     var message = new StreamReader(pipe).ReadLine();
