@@ -32,6 +32,12 @@ namespace Calmezo.Connector.Modules.PrintingModule
             = new PrintingPlugin();
 
         /// <summary>
+        /// Mono's printing services are not safe for several threads: printer settings are made one at a time.
+        /// </summary>
+        private static readonly object PrinterSettingsLock
+            = new object();
+
+        /// <summary>
         /// Default singleton instance of the plugin (properties set in plugins config file).
         /// </summary>
         [Plugin]
@@ -52,11 +58,16 @@ namespace Calmezo.Connector.Modules.PrintingModule
 
             string printerName = (string)data.PrinterName;
 
-            var printerSettings = new PrinterSettings();
-            try { printerSettings.PrinterName = printerName; }
-            catch (NullReferenceException) { /* Mono throws for a printer CUPS doesn't know; IsValid answers false below. */ }
+            bool printerFound;
+            lock (PrinterSettingsLock)
+            {
+                var printerSettings = new PrinterSettings();
+                try { printerSettings.PrinterName = printerName; }
+                catch (NullReferenceException) { /* Mono throws for a printer CUPS doesn't know; IsValid answers false below. */ }
+                printerFound = printerSettings.IsValid;
+            }
 
-            if (!printerSettings.IsValid)
+            if (!printerFound)
             {
                 string reason = $"Printer '{printerName}' not found.";
                 logger.LogWarning(reason);
