@@ -51,12 +51,12 @@ namespace Calmezo.Connector.Tests
         [Fact]
         public void VisiOnlineEncodesANewCardThenJoinersOverASignedSession()
         {
-            using (var visionline = new VisiOnlineStandin(Ports.Free(), "connector", "secret", "7") { Output = l => { } })
+            using (var visionline = new VisiOnlineStandin(Ports.Free(), "connector", "sécret", "7") { Output = l => { } })
             {
                 visionline.Start();
-                object Data(string encoder) => new
+                object Data(string encoder, string password = "sécret") => new
                 {
-                    ApiUrl = visionline.ApiUrl, UserName = "connector", Password = "secret", KeyCutterId = encoder, KeyCount = 2,
+                    ApiUrl = visionline.ApiUrl, UserName = "connector", Password = password, KeyCutterId = encoder, KeyCount = 2,
                     EndUtc = "2026-12-12T09:00:00Z", LockIds = new[] { "101" }, KeyCutterData = "{}"
                 };
 
@@ -68,7 +68,11 @@ namespace Calmezo.Connector.Tests
 
                 var refused = PluginRun.Run(new VingcardPlugin(), "VisiOnlineKeyCutter", Data("8"));
                 Assert.Equal(PluginCommandState.Error, refused.State);
-                Assert.Contains("Encoder 8 not found.", refused.ErrorMessage);
+                Assert.Equal("Encoder 8 not found.", refused.ErrorMessage);
+
+                var wrongPassword = PluginRun.Run(new VingcardPlugin(), "VisiOnlineKeyCutter", Data("7", "secret"));
+                Assert.Equal(PluginCommandState.Error, wrongPassword.State);
+                Assert.Equal("Invalid credentials.", wrongPassword.ErrorMessage);
             }
         }
 
@@ -170,6 +174,28 @@ namespace Calmezo.Connector.Tests
             }
 
             server.Stop();
+        }
+
+        /// <summary>A lock system that takes a request and closes the connection without answering it.</summary>
+        class ClosingLockSystem : VisionStandin
+        {
+            readonly bool answersRegister;
+            public ClosingLockSystem(bool answersRegister) : base(0, "101") { this.answersRegister = answersRegister; }
+            protected override System.Collections.Generic.IEnumerable<byte[]> Answer(byte[] message) =>
+                answersRegister && !Ascii(message).Contains("\x1ER") ? base.Answer(message) : throw new System.IO.IOException("Closed without an answer.");
+        }
+
+        [Fact]
+        public void LockSystemClosingTheConnectionWithoutAnAnswerEndsInError()
+        {
+            using (var silent = Start(new ClosingLockSystem(false)))
+            using (var closingAtCheckIn = Start(new ClosingLockSystem(true)))
+            {
+                var cannotReach = KeyCutterMessages.CannotReachLockSoftwareErrorMessage.Get();
+                Assert.Equal(cannotReach, PluginRun.Run(new KeyCutterOnityModule(), "OnityKeyCutter", KeyData(silent.Port, "101"))?.ErrorMessage);
+                Assert.Equal(cannotReach, PluginRun.Run(new FiasPlugin(), "FiasProtocol", KeyData(silent.Port, "101"))?.ErrorMessage);
+                Assert.Equal(cannotReach, PluginRun.Run(new KeyCutterAssaAbloyVisionPlugin(), "AssaAbloyVisionKeyCutter", KeyData(closingAtCheckIn.Port, "101"))?.ErrorMessage);
+            }
         }
 
         [Fact]

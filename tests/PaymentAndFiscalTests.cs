@@ -1,11 +1,16 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Calmezo.Connector.Modularity.Commands;
 using Calmezo.Connector.Modules.CardReaderModules.Payworks;
 using Calmezo.Connector.Modules.FiscalMachineModules.EpsonFPII;
 using Calmezo.Connector.Modules.FiscalMachineModules.EpsonFPII.Items;
 using Calmezo.Standins;
+using log4net;
+using log4net.Appender;
+using log4net.Config;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Calmezo.Connector.Tests
@@ -16,7 +21,7 @@ namespace Calmezo.Connector.Tests
         {
             PaymentId = paymentId, PreauthorizationId = preauthorizationId, FullName = "Ada Lovelace", PaymentTerminalId = "T1",
             CustomerId = "customer-1", Amount = new { Value = amount, Currency = "EUR" }, Fee = new { Value = 0.5m },
-            PayworksData = new { ApiUrl = gateway.Url, MerchantIdentifier = "merchant", MerchantSecretKey = "secret", Descriptor = "Hotel", AcceptedCreditCardTypes = accepted }
+            PayworksData = new { ApiUrl = gateway.Url, MerchantIdentifier = "merchant", MerchantSecretKey = "merchant-secret", Descriptor = "Hotel", AcceptedCreditCardTypes = accepted }
         };
 
         [Fact]
@@ -27,7 +32,10 @@ namespace Calmezo.Connector.Tests
             {
                 gateway.Start();
                 var paymentId = Guid.NewGuid();
+                var log = new MemoryAppender();
+                BasicConfigurator.Configure(LogManager.GetRepository(typeof(PayworkPlugin).Assembly), log);
                 var result = PluginRun.Run(new PayworkPlugin(), "PaymentTerminal", Payment(gateway, 120m, paymentId, null, "Visa"), platform: platform.Configuration);
+                ((global::log4net.Repository.Hierarchy.Hierarchy)LogManager.GetRepository(typeof(PayworkPlugin).Assembly)).Root.RemoveAppender(log);
 
                 Assert.Equal(PluginCommandState.Processed, result.State);
                 Assert.Equal("CAPTURE", (string)gateway.Requests.Last()["amendTransactionRequest"]["transactionParameters"]["type"]);
@@ -35,6 +43,7 @@ namespace Calmezo.Connector.Tests
                 Assert.Equal(paymentId, (Guid)update["PaymentId"]);
                 Assert.Equal("Charged", (string)update["State"]);
                 Assert.Equal("Visa", (string)update["CreditCard"]["Type"]);
+                Assert.DoesNotContain("merchant-secret", log.GetEvents().Single(e => e.RenderedMessage.Contains("(LoginMessage) sending.")).RenderedMessage);
             }
         }
 
@@ -173,14 +182,29 @@ namespace Calmezo.Connector.Tests
                 Assert.Equal(PluginCommandState.Error, badRate.State);
                 Assert.Equal("Invalid tax rate value (0.07).", badRate.ErrorMessage);
                 Assert.Empty(printer.Receipts);
+
+                var withoutCounter = JObject.FromObject(Bill(printer, new[] { Item("Room", 100m, 0.10m) }, new[] { Cash(100m) }));
+                withoutCounter["Bill"]["CounterId"] = null;
+                Assert.Equal(PluginCommandState.Processed, PluginRun.Run(new EpsonFPIIPlugin(), "EpsonFPII", withoutCounter, platform: platform.Configuration).State);
+                Assert.Single(printer.Receipts);
             }
         }
 
         [Fact]
         public void RecordItemsAndResponsesAreReadAsThePrinterWritesThem()
         {
-            Assert.Equal("<printRecTotal description=\"Card &amp; co\" payment=\"10\" paymentType=\"2\" justification=\"1\"/>",
-                new PrintRecordTotal(10m, PaymentType.CreditCard, "Card & co").XmlValue);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("it-IT");
+            try
+            {
+                Assert.Equal("<printRecTotal description=\"Card &amp; co\" payment=\"10.5\" paymentType=\"2\" justification=\"1\"/>",
+                    new PrintRecordTotal(10.5m, PaymentType.CreditCard, "Card & co").XmlValue);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
             var result = new EpsonFPIIResult("<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><response success=\"false\" code=\"EPTR_REC_EMPTY\" status=\"2\">" +
                 "<addInfo><printerStatus>30110</printerStatus><fiscalReceiptDate>5/1/2026</fiscalReceiptDate><fiscalReceiptTime>9:07</fiscalReceiptTime></addInfo></response></s:Body></s:Envelope>");
             Assert.False(result.Response.IsSuccessfull);

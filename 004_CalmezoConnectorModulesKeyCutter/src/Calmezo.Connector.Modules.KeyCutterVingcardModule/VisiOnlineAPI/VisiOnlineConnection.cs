@@ -171,7 +171,7 @@ namespace Calmezo.Connector.Modules.KeyCutterVingcardModule
         {
             using (MD5 md5 = MD5.Create())
             {
-                byte[] inputBytes = Encoding.ASCII.GetBytes(input);
+                byte[] inputBytes = Encoding.UTF8.GetBytes(input);
                 byte[] hash = md5.ComputeHash(inputBytes);
                 return hash;
             }
@@ -234,20 +234,20 @@ namespace Calmezo.Connector.Modules.KeyCutterVingcardModule
             {
                 return (HttpWebResponse)request.GetResponse();
             }
-            catch (Exception e)
+            catch (WebException e) when (e.Response != null)
             {
-                throw e;
+                return (HttpWebResponse)e.Response;
             }
         }
 
         private string PreprocessResponse(HttpWebResponse response, string responseString, ref Error error)
         {
-            if ((int)response.StatusCode > 500)
+            if ((int)response.StatusCode >= 500)
             {
                 error = CreateServerError(response.StatusCode, responseString);
                 return null;
             }
-            else if ((int)response.StatusCode > 400)
+            else if ((int)response.StatusCode >= 400)
             {
                 error = CreateErrorFromResponse(responseString);
                 return null;

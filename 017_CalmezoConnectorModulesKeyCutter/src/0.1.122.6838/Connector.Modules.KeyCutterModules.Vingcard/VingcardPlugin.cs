@@ -97,7 +97,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Vingcard
             if (!connection.CreateConnection(ref error))
             {
                 logger.LogWarning(error.Message);
-                return;
+                throw new ConnectorException(error.Message);
             }
 
             // first command - encode a new card 
@@ -105,13 +105,13 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Vingcard
             if (!connection.ExecuteCommand(encodeNewCardCommand, ref error))
             {
                 logger.LogWarning(error.Message);
-                return;
+                throw new ConnectorException(error.Message);
             }
 
             if (encodeNewCardCommand.Response.Cancelled)
             {
                 logger.LogWarning(KeyCutterMessages.OperationCancelledErrorMessage.Get());
-                return;
+                throw new ConnectorException(KeyCutterMessages.OperationCancelledErrorMessage.Get());
             }
 
             if (keyCount == 1)
@@ -125,13 +125,13 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Vingcard
                 if (!connection.ExecuteCommand(encodeJoinerCommand, ref error))
                 {
                     logger.LogWarning(error.Message);
-                    return;
+                    throw new ConnectorException(error.Message);
                 }
 
                 if (encodeJoinerCommand.Response.Cancelled)
                 {
                     logger.LogWarning(KeyCutterMessages.OperationCancelledErrorMessage.Get());
-                    return;
+                    throw new ConnectorException(KeyCutterMessages.OperationCancelledErrorMessage.Get());
                 }
             }
         }

@@ -29,7 +29,8 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Onity
 
                     while(true)
                     {
-                        socket.Receive(receivingBytes);
+                        if (socket.Receive(receivingBytes) == 0)
+                            throw new ConnectionException(KeyCutterMessages.CannotReachLockSoftwareErrorMessage.Get());
 
                         var response = new OnityResponse(receivingBytes);
                         if (!response.IsEmpty)

@@ -124,7 +124,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Vingcard
         {
             using (var md5 = System.Security.Cryptography.MD5.Create())
             {
-                var inputBytes = System.Text.Encoding.ASCII.GetBytes(input);
+                var inputBytes = System.Text.Encoding.UTF8.GetBytes(input);
                 var hashBytes = md5.ComputeHash(inputBytes);
 
                 return hashBytes;
@@ -165,7 +165,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Vingcard
             if (bodyString.Length > 0)
             {
                 request.ContentType = JSONHeaderFieldValue;
-                request.ContentLength = bodyString.Length;
+                request.ContentLength = System.Text.Encoding.UTF8.GetByteCount(bodyString);
             }
 
             AddDateFieldToRequest(request);
@@ -194,21 +194,21 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Vingcard
                 var response = (HttpWebResponse) request.GetResponse();
                 return response;
             }
-            catch (Exception e)
+            catch (WebException e) when (e.Response != null)
             {
-                throw e;
+                return (HttpWebResponse) e.Response;
             }
         }
 
         private string PreprocessResponse(HttpWebResponse response, string responseString, ref Error error)
         {
-            if ((int) response.StatusCode > 500)
+            if ((int) response.StatusCode >= 500)
             {
                 error = CreateServerError(response.StatusCode, responseString);
                 return null;
             }
 
-            if ((int) response.StatusCode > 400)
+            if ((int) response.StatusCode >= 400)
             {
                 error = CreateErrorFromResponse(responseString);
                 return null;

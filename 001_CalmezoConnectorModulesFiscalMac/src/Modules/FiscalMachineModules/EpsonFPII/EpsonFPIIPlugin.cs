@@ -206,7 +206,7 @@ namespace Calmezo.Connector.Modules.FiscalMachineModules.EpsonFPII
             var ignoredCounterIds = machineData.IgnoredCounterIds.Defined().ToHashSet();
             var bill = commandData.Bill;
 
-            if (ignoredCounterIds.Contains(bill.CounterId.Value))
+            if (bill.CounterId.HasValue && ignoredCounterIds.Contains(bill.CounterId.Value))
             {
                 yield return $"The Bill counter {bill.CounterId} is ignored";
             }

@@ -306,7 +306,7 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
 
         private void Send(WebSocket socket, PayworkMessage message)
         {
-            Log.LogInfo($"[Payworks] Message ({message.GetType().Name}) sending.", new { message });
+            Log.LogInfo($"[Payworks] Message ({message.GetType().Name}) sending.", message is LoginMessage ? null : new { message });
             socket.Send(JsonConvert.SerializeObject(message));
         }
 

@@ -28,7 +28,10 @@ namespace Calmezo.Connector.Modules.KeyCutterOnityModule
                     byte[] bytes = new byte[1024];
                     while (true)
                     {
-                        socket.Receive(bytes);
+                        if (socket.Receive(bytes) == 0)
+                        {
+                            throw new ConnectionException("Connection cannot be established. (Onity application is not running or the url is invalid.)");
+                        }
                         OnityResponse response = new OnityResponse(bytes);
                         if (!response.IsEmpty)
                         {

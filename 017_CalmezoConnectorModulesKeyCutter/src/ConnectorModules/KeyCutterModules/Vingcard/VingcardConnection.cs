@@ -138,20 +138,20 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Vingcard
             {
                 return (HttpWebResponse)request.GetResponse();
             }
-            catch (Exception exception)
+            catch (WebException exception) when (exception.Response != null)
             {
-                throw exception;
+                return (HttpWebResponse)exception.Response;
             }
         }
 
         private string PreprocessResponse(HttpWebResponse response, string responseString, ref VingcardError error)
         {
-            if ((int) response.StatusCode > 500)
+            if ((int) response.StatusCode >= 500)
             {
                 error = CreateServerError(response.StatusCode, responseString);
                 return null;
             }
-            else if ((int)response.StatusCode > 400)
+            else if ((int)response.StatusCode >= 400)
             {
                 error = CreateErrorFromResponse(responseString);
                 return null;

@@ -46,7 +46,10 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.AssaAbloyVision
 
                     socket.Send(checkInMessage);
                     this.LogSentMessage(checkInMessage.GetStringValue());
-                    socket.Receive(responseBytes);
+                    if (socket.Receive(responseBytes) == 0)
+                    {
+                        throw new ConnectorException(KeyCutterMessages.CannotReachLockSoftwareErrorMessage.Get());
+                    }
                     var checkInResponse = new VisionResponse(responseBytes);
                     this.LogReceivedMessage(checkInResponse.RawResponse, checkInResponse.ResponseCode,
                         checkInResponse.IsSuccessful);

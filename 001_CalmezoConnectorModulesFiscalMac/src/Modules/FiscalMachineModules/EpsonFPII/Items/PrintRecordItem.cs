@@ -13,6 +13,6 @@ namespace Calmezo.Connector.Modules.FiscalMachineModules.EpsonFPII.Items
         public decimal Amount { get; set; }
 
         public override string XmlValue =>
-            $"<printRecItem description=\"{Description}\" quantity=\"{Quantity}\" unitPrice=\"{Amount}\" department=\"{Department}\" justification=\"{Justification}\"/>";
+            System.FormattableString.Invariant($"<printRecItem description=\"{Description}\" quantity=\"{Quantity}\" unitPrice=\"{Amount}\" department=\"{Department}\" justification=\"{Justification}\"/>");
     }
 }

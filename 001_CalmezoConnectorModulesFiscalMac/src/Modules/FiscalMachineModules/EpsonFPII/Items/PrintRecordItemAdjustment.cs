@@ -13,6 +13,6 @@ namespace Calmezo.Connector.Modules.FiscalMachineModules.EpsonFPII.Items
         public decimal Amount { get; }
 
         public override string XmlValue =>
-            $"<printRecItemAdjustment adjustmentType=\"3\" Text=\"{Description}\" Amount=\"{Amount}\" department=\"{Department}\" justification=\"{Justification}\"/>";
+            System.FormattableString.Invariant($"<printRecItemAdjustment adjustmentType=\"3\" Text=\"{Description}\" Amount=\"{Amount}\" department=\"{Department}\" justification=\"{Justification}\"/>");
     }
 }

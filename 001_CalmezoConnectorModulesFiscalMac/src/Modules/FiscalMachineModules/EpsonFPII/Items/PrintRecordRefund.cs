@@ -15,6 +15,6 @@ namespace Calmezo.Connector.Modules.FiscalMachineModules.EpsonFPII.Items
         public decimal Amount { get; set; }
 
         public override string XmlValue =>
-            $"<printRecRefund operator=\"2\" message=\"{Description}\" quantity=\"{Quantity}\" department=\"{Department}\" unitPrice=\"{Amount}\" />";
+            System.FormattableString.Invariant($"<printRecRefund operator=\"2\" message=\"{Description}\" quantity=\"{Quantity}\" department=\"{Department}\" unitPrice=\"{Amount}\" />");
     }
 }

@@ -13,6 +13,6 @@ namespace Calmezo.Connector.Modules.FiscalMachineModules.EpsonFPII.Items
         public PaymentType PaymentType { get; }
 
         public override string XmlValue => 
-            $"<printRecTotal description=\"{Description}\" payment=\"{PaymentAmount}\" paymentType=\"{(int)PaymentType}\" justification=\"{Justification}\"/>";
+            System.FormattableString.Invariant($"<printRecTotal description=\"{Description}\" payment=\"{PaymentAmount}\" paymentType=\"{(int)PaymentType}\" justification=\"{Justification}\"/>");
     }
 }

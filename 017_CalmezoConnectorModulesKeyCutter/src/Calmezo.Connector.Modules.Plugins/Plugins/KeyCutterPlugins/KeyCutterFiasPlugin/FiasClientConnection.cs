@@ -106,8 +106,13 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Fias
                     throw new ConnectionException("Response timed out.");
                 }
 
-                socket.Receive(responseBytes);
-                var response = this.ParseResponse(responseBytes);
+                var received = socket.Receive(responseBytes);
+                if (received == 0)
+                {
+                    throw new ConnectionException(KeyCutterMessages.CannotReachLockSoftwareErrorMessage.Get());
+                }
+
+                var response = this.ParseResponse(responseBytes.Take(received).ToArray());
                 this.Logger.LogInfo("Message received.", new { Message = response });
 
                 if (response.IsEmptyOrWhitespace() || !response.Contains(expectedText))
