@@ -233,6 +233,49 @@ namespace Calmezo.Connector.Tests
             Assert.Equal("c", "abc".SafeSubstring(2, 10));
             Assert.Equal(new[] { "x" }, new[] { null, "x" }.ExceptNulls());
             Assert.True(((string)null).IsNull() && !0.IsNull());
+            Assert.Null("abc".ToInt());
+            Assert.Equal(0, "0".ToInt());
+        }
+
+        [Fact]
+        public void TryReadFastFailsAtOnceWhileAnotherThreadWrites()
+        {
+            var locker = new ReaderWriterLockSlim();
+            using (var writing = new ManualResetEventSlim())
+            using (var release = new ManualResetEventSlim())
+            {
+                var writer = new Thread(() => locker.Write(() => { writing.Set(); release.Wait(); }));
+                writer.Start();
+                writing.Wait();
+                var read = System.Threading.Tasks.Task.Run(() => locker.TryReadFast(() => { }));
+                Assert.True(read.Wait(TimeSpan.FromSeconds(2)) && !read.Result);
+                release.Set();
+                writer.Join();
+            }
+        }
+
+        [Fact]
+        public void EnsureEmptyDirectoryEmptiesARelativeDirectory()
+        {
+            var relative = "calmezo-" + Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Path.Combine(relative, "sub", "deeper"));
+            File.WriteAllText(Path.Combine(relative, "file.txt"), "");
+
+            Calmezo.Connector.IO.IOHelper.EnsureEmptyDirectory(relative);
+
+            Assert.Empty(Directory.GetFileSystemEntries(relative));
+            Directory.Delete(relative);
+        }
+
+        [Fact]
+        public void PlatformClientAnswersTheStatusOfAnEmptyAnswer()
+        {
+            using (var listener = new PostListener())
+            {
+                var result = new Calmezo.Connector.ServerApi.V1.RestApiClient($"http://127.0.0.1:{listener.Port}", null, "token").GetAllActive();
+                Assert.Equal(HttpStatusCode.OK, result.StatusCode);
+                Assert.Null(result.Commands);
+            }
         }
     }
 }

@@ -80,6 +80,21 @@ namespace Calmezo.Connector.Tests
         }
 
         [Fact]
+        public void PaymentStateRefusedByThePlatformEndsInError()
+        {
+            using (var platform = new PlatformSession())
+            using (var gateway = new PayworksStandin(Ports.Free(), "VISA", 1000m, "T1") { Output = l => { } })
+            {
+                gateway.Start();
+                platform.Platform.SignOut();
+                var result = PluginRun.Run(new PayworkPlugin(), "PaymentTerminal", Payment(gateway, 120m, Guid.NewGuid(), null, "Visa"), platform: platform.Configuration);
+
+                Assert.Equal(PluginCommandState.Error, result.State);
+                Assert.Equal("Payment state update failed (Unauthorized).", result.ErrorMessage);
+            }
+        }
+
+        [Fact]
         public void CardTypeNotAcceptedIsRefunded()
         {
             using (var platform = new PlatformSession())

@@ -149,13 +149,23 @@ namespace Calmezo.Connector.Tests
             using (var standin = new UpdateStoreStandin(Ports.Free(), store) { Output = l => { } })
             {
                 standin.Start();
-                ApiClient.DefaultPlatformAddress = standin.Address;
                 var updates = new AutoUpdateManager();
                 updates.Installer.ApplicationRootDirectoryPath = root;
                 updates.Installer.DownloadDirectoryPath = Path.Combine(temp, "download");
                 UpdatePackageInstallResult result = null;
                 updates.Installer.InstallEnded += (s, e) => result = e.Result;
 
+                // A download from a store that never answers is cancelled; the next update still runs.
+                var silentStore = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                silentStore.Start();
+                ApiClient.DefaultPlatformAddress = $"http://127.0.0.1:{((System.Net.IPEndPoint)silentStore.LocalEndpoint).Port}";
+                updates.Installer.RequestDownloadAndInstall("0.1.123.1");
+                Assert.True(X.BusyWait(TimeSpan.FromSeconds(10), () => silentStore.Pending(), 20));
+                updates.Installer.CancelAsync();
+                Assert.True(X.BusyWait(TimeSpan.FromSeconds(10), () => !updates.Installer.IsRunning, 20));
+                silentStore.Stop();
+
+                ApiClient.DefaultPlatformAddress = standin.Address;
                 updates.FeedDownloader.RequestCheckForUpdate();
 
                 Assert.True(X.BusyWait(TimeSpan.FromSeconds(30), () => result != null, 50));

@@ -164,7 +164,7 @@ namespace Calmezo.Connector.Modularity
 
                 lock (queue)
                 {
-                    if (queue.Count < 1) return;
+                    if (!queue.ExceptNulls().Any(c => c.State == PluginCommandState.Received)) return;
                 }
 
                 var task = new Task(ProcessFirstCommand);

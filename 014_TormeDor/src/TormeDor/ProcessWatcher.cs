@@ -111,18 +111,18 @@ namespace Calmezo.Connector
 
         private void WatchTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            try
+            lock (this.syncRoot)
             {
-                lock (this.syncRoot)
+                if (this.isRunningWatchTimerElapsedHandler)
                 {
-                    if (this.isRunningWatchTimerElapsedHandler)
-                    {
-                        return;
-                    }
-
-                    this.isRunningWatchTimerElapsedHandler = true;
+                    return;
                 }
 
+                this.isRunningWatchTimerElapsedHandler = true;
+            }
+
+            try
+            {
                 Process proc = this.Process;
                 if (proc == null)
                 {

@@ -43,7 +43,7 @@ namespace Calmezo.Connector.Security
 
         public string Decrypt(EncryptionKey encryptionKey)
         {   
-            return CachedEncryptedStrings.GetOrAdd(new Tuple<EncryptionKey, EncryptedString>(encryptionKey, this), p => p.Item2.InternalDecrypt(p.Item1));
+            return CachedEncryptedStrings.GetOrAdd(new Tuple<string, string>(Convert.ToBase64String(encryptionKey.Value), this.ToBase64String()), p => this.InternalDecrypt(encryptionKey));
         }
 
         public string ToBase64String()
@@ -55,7 +55,7 @@ namespace Calmezo.Connector.Security
         /// the first 16 bytes is the initialization vector
         /// </summary>
         private static readonly int VectorLengthInBytes = 16;
-        private static readonly ConcurrentDictionary<Tuple<EncryptionKey, EncryptedString>, string> CachedEncryptedStrings = new ConcurrentDictionary<Tuple<EncryptionKey, EncryptedString>, string>();
+        private static readonly ConcurrentDictionary<Tuple<string, string>, string> CachedEncryptedStrings = new ConcurrentDictionary<Tuple<string, string>, string>();
 
         private static byte[] GetEncryptedData(EncryptedString source)
         {

@@ -170,8 +170,7 @@ namespace Calmezo.Connector
         public static int? ToInt(this string str)
         {
             int i;
-            int.TryParse(str, out i);
-            return i;
+            return int.TryParse(str, out i) ? i : (int?)null;
         }
 
         public static string Join(this IEnumerable<string> array, string separator)
@@ -223,7 +222,7 @@ namespace Calmezo.Connector
         public static DateTime FromIso8601String(this string value)
         {
             value = value.ToUpper(System.Globalization.CultureInfo.InvariantCulture);
-            if (value.LastIndexOf('+') == -1 && !value.EndsWith("Z"))
+            if (value.LastIndexOf('+') == -1 && !value.EndsWith("Z") && !Regex.IsMatch(value, @"T.*-\d{2}(:?\d{2})?$"))
             {
                 value += "Z";
             }

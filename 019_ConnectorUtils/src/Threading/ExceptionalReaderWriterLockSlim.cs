@@ -18,7 +18,7 @@ namespace Calmezo.Connector.Threading
     public static class ReaderWriterLockSlimExtensions
     {
         private static readonly TimeSpan DefaultTimeout = 10.Seconds();
-        private static readonly TimeSpan NoTimeout = (-1).Milliseconds();
+        private static readonly TimeSpan NoTimeout = 0.Milliseconds();
 
         [DebuggerStepThrough]
         public static T ReadOnly<T>(this ReaderWriterLockSlim self, Func<T> readFunc)

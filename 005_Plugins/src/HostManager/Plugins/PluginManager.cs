@@ -190,7 +190,7 @@ namespace Calmezo.Connector.Modularity
 			}
 			catch (ReflectionTypeLoadException rtle)
 			{
-				types = rtle.Types;
+				types = rtle.Types.ExceptNulls().ToArray();
 				thrownExceptions.Add(rtle);
 			}
 			catch (Exception exc)

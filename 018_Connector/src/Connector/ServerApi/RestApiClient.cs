@@ -60,7 +60,7 @@ namespace Calmezo.Connector.ServerApi.V1
         {
             var response = PostJson<GetAllActiveResult>(GetURL(GetAllActiveURL), null);
 
-            GetAllActiveResult result = response.Data;
+            GetAllActiveResult result = response.Data ?? new GetAllActiveResult();
             result.StatusCode = response.StatusCode;
 
             return result;
@@ -70,7 +70,7 @@ namespace Calmezo.Connector.ServerApi.V1
         {
             var response = PostJson<SignInResult>(GetURL(SignInURL), null);
 
-            SignInResult result = response.Data;
+            SignInResult result = response.Data ?? new SignInResult();
             result.StatusCode = response.StatusCode;
 
             return result;
@@ -82,7 +82,7 @@ namespace Calmezo.Connector.ServerApi.V1
 
             var response = PostJson<UpdateCommandResult>(GetURL(UpdateCommandURL), parameters);
 
-            UpdateCommandResult result = response.Data;
+            UpdateCommandResult result = response.Data ?? new UpdateCommandResult();
             result.StatusCode = response.StatusCode;
 
             return result;
@@ -91,11 +91,21 @@ namespace Calmezo.Connector.ServerApi.V1
         public void UpdatePaymentState(UpdatePaymentStateParameters parameters)
         {
             var response = PostJson<object>(GetURL(UpdatePaymentStateURL), parameters);
+
+            if(!response.IsSuccessful)
+            {
+                throw new InvalidResponseException($"Payment state update failed ({response.StatusCode}).");
+            }
         }
 
         public void UpdatePreauthorizationState(UpdatePreauthorizationtStateParameters parameters)
         {
             var response = PostJson<object>(GetURL(UpdatePreauthorizationStateURL), parameters);
+
+            if(!response.IsSuccessful)
+            {
+                throw new InvalidResponseException($"Preauthorization state update failed ({response.StatusCode}).");
+            }
         }
 
         public HttpStatusCode AddItalianFiscalPrinterRecord(AddItalianFiscalPrinterRecordParameters parameters)

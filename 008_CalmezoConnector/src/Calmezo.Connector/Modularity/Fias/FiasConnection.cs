@@ -46,8 +46,8 @@ namespace Calmezo.Connector.Modularity.Fias
         {
             while (true)
             {
-                Socket.Receive(Buffer);
-                var message = this.ParseResponse(Buffer);
+                var received = Socket.Receive(Buffer);
+                var message = this.ParseResponse(Buffer.Take(received).ToArray());
 
                 if (!message.Trimed().IsEmptyOrWhitespace())
                 {

@@ -147,37 +147,40 @@ namespace Calmezo.Connector.Modularity.Fias
 
         private void DataReceivedHandler(IAsyncResult result)
         {
-            var connection = result.AsyncState as FiasConnection;
-            var connectionSocket = connection.Socket;
-
-            connectionSocket.EndReceive(result);
-
-            if (connectionSocket.Available.SafeEquals(0))
+            this.ServerAction(() =>
             {
-                // communication lost
-                this.CloseConnection();
-                return;
-            }
+                var connection = result.AsyncState as FiasConnection;
+                var connectionSocket = connection.Socket;
 
-            var responseMessage = connection.Read();
-            var typeMessage = new TypedFiasMessage(responseMessage);
-            this.Log.LogInfo("[Fias server] Message received", new { Message = responseMessage, MessageType = typeMessage.Type.ToString() });
+                connectionSocket.EndReceive(result);
 
-            if (typeMessage.IsLinkStart || typeMessage.IsStayAlive)
-            {
-                // Fias client says hello, we need send answer that we are connected
-                connection.Send(new FiasStayAliveMessage().GetValue());
-            }
-            else if (!typeMessage.IsControll)
-            {
-                // The plugin that sent the request waits for this answer.
-                connection.AddAnswer(responseMessage);
-            }
+                if (connectionSocket.Available.SafeEquals(0))
+                {
+                    // communication lost
+                    this.CloseConnection();
+                    return;
+                }
 
-            if (connectionSocket.Connected)
-            {
-                connectionSocket.BeginReceive(connection.Buffer, 0, 0, SocketFlags.None, this.dataReceivedCallback, connection);
-            }
+                var responseMessage = connection.Read();
+                var typeMessage = new TypedFiasMessage(responseMessage);
+                this.Log.LogInfo("[Fias server] Message received", new { Message = responseMessage, MessageType = typeMessage.Type.ToString() });
+
+                if (typeMessage.IsLinkStart || typeMessage.IsStayAlive)
+                {
+                    // Fias client says hello, we need send answer that we are connected
+                    connection.Send(new FiasStayAliveMessage().GetValue());
+                }
+                else if (!typeMessage.IsControll)
+                {
+                    // The plugin that sent the request waits for this answer.
+                    connection.AddAnswer(responseMessage);
+                }
+
+                if (connectionSocket.Connected)
+                {
+                    connectionSocket.BeginReceive(connection.Buffer, 0, 0, SocketFlags.None, this.dataReceivedCallback, connection);
+                }
+            });
         }
 
         private void CloseConnection()

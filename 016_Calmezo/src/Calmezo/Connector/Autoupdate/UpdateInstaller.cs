@@ -12,7 +12,7 @@ namespace Calmezo.Connector.Autoupdate
         protected readonly ReaderWriterLockSlim Locker = new ReaderWriterLockSlim(
             LockRecursionPolicy.SupportsRecursion);
 
-        private readonly CancellationTokenSource workerCancellationSource = new CancellationTokenSource();
+        private CancellationTokenSource workerCancellationSource = new CancellationTokenSource();
         private Task worker;
         private string requestedVersion;
         public event EventHandler IsRunningChanged;
@@ -113,6 +113,11 @@ namespace Calmezo.Connector.Autoupdate
 
         private Task DownloadAndInstallAsync(string sourceUrl)
         {
+            if (workerCancellationSource.IsCancellationRequested)
+            {
+                workerCancellationSource = new CancellationTokenSource();
+            }
+
             var ct = workerCancellationSource.Token;
             var task = new Task(() => DownloadAndInstallWorker(ct), ct);
             X.CriticalAction(() =>

@@ -32,8 +32,7 @@ namespace Calmezo.Connector.IO
 			// sub dirs
 			foreach (var subDir in subDirs)
 			{
-				var fullDir = Path.Combine(dirPath, subDir);
-				DeleteDirectoryIfExists(fullDir);
+				DeleteDirectoryIfExists(subDir);
 			}
 
 			// sub files
