@@ -171,7 +171,7 @@ namespace Calmezo.Connector.Modules.FiscalMachineModules.EpsonFPII
                 case PaymentType.BankCharges: return PaymentType.CreditCard;
                 case PaymentType.ExchangeRateDifference: return PaymentType.Cash;
                 case PaymentType.ExchangeRoundingDifference: return PaymentType.Cash;
-                case PaymentType.Cheque: return EpsonFPII.PaymentType.Cheque;
+                case PaymentType.Cheque: return PaymentType.Cheque;
                 case PaymentType.Other: return PaymentType.CreditCard;
                 default: throw new ConnectorException($"Payment type ({payment.SubType}) is not supported.");
             }
