@@ -26,7 +26,7 @@ namespace Calmezo.Connector.log4net.Sentry
                 Level = ConvertToSentryErrorLevel(loggingEvent.Level),
                 Extra = ExtractExtra(loggingEvent)
             };
-            var response = client.Capture(data);
+            client.Capture(data);
         }
 
         private Object ExtractExtra(LoggingEvent loggingEvent)
