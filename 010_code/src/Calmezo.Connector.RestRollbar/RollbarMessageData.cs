@@ -15,7 +15,7 @@ namespace Calmezo.Connector.RestRollbar
 		public RollbarMessageDataPerson Person { get; set; }
 
 		[JsonProperty("timestamp")]
-		public int Timestampt { get; set; }
+		public int Timestamp { get; set; }
 
 		[JsonProperty("code_version", NullValueHandling = NullValueHandling.Ignore)]
 		public string CodeVersion { get; set; }

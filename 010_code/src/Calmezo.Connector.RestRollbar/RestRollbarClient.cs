@@ -135,7 +135,7 @@ namespace Calmezo.Connector.RestRollbar
 				Data = new RollbarMessageData()
 				{
 					Environment = this.GetEnvironment(),
-					Timestampt = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds,
+					Timestamp = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds,
 					CodeVersion = notifier.Version,
 					Level = level,
 					Fingerprint = fingerprint,
@@ -168,8 +168,7 @@ namespace Calmezo.Connector.RestRollbar
 			req.JsonSerializer = new RestSharpJsonNetSerializer();
 			req.RequestFormat = DataFormat.Json;
 			req.AddBody(msg);
-			var response = client.Execute(req);
-			return response;
+			return client.Execute(req);
 		}
 
 		public IRestResponse SendDebug(string message, string fingerprint = null, Action<RollbarMessage> editMessageAction = null)
