@@ -60,10 +60,10 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
 
                             var response = Check(Deserialize<PayworkMessage>(responseMessage), "Unknown response.", PaymentTransactionState.Failed);
 
-                            var typedResposne = new PayworkTypedMessage(response);
+                            var typedResponse = new PayworkTypedMessage(response);
 
                             //  aka logged in, send preauthorization
-                            if (typedResposne.IsLoginResponse)
+                            if (typedResponse.IsLoginResponse)
                             {
                                 var login = Deserialize<LoginResponse>(responseMessage);
 
@@ -71,9 +71,9 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
 
                                 Send(socket, GetPreauthorizationMessage(device, input, payworksConfiguration));
                             }
-                            else if (typedResposne.IsTransaction)
+                            else if (typedResponse.IsTransaction)
                             {
-                                if (typedResposne.IsTransactionResult)
+                                if (typedResponse.IsTransactionResult)
                                 {
                                     var result = ProcessPreauthorizationResponse(socket, responseMessage, payworksConfiguration, connection);
 
@@ -84,17 +84,17 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
                                     }
                                 }
                             }
-                            else if (typedResposne.IsAmend)
+                            else if (typedResponse.IsAmend)
                             {
-                                if (typedResposne.IsAmendResult)
+                                if (typedResponse.IsAmendResult)
                                 {
-                                    ProcessAmmendResult(responseMessage, payworksConfiguration, connection);
+                                    ProcessAmendResult(responseMessage, payworksConfiguration, connection);
 
                                     //  processing done
                                     break;
                                 }
                             }
-                            else if (typedResposne.IsUserActionNeeded)
+                            else if (typedResponse.IsUserActionNeeded)
                             {
                                 //  ignore
                             }
@@ -182,7 +182,7 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
             return ProcessingState.PreauthorizationConfirmed;
         }
 
-        private ProcessingState ProcessAmmendResult(string response, PayworksConfiguration configuration, ConnectionConfiguration connectionConfiguration)
+        private ProcessingState ProcessAmendResult(string response, PayworksConfiguration configuration, ConnectionConfiguration connectionConfiguration)
         {
             var result = Deserialize<AmendCreditCardPaymentResult>(response);
 
@@ -191,11 +191,11 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
             Check(txState.SafeEquals(TransactionProcessDetailState.APPROVED), $"Amend operation failed ({txState}).", PaymentTransactionState.Failed);
 
             var paymentGatewayId = GetPaymentGatewayId(response, false);
-            var customerRecipt = GetCustomerReceiptData(response);
+            var customerReceipt = GetCustomerReceiptData(response);
 
             Check(result.Data.Details.Captured, "Payment wasn't captured", PaymentTransactionState.Failed);
 
-            ConfirmPayment(configuration.PaymentId.Value, customerRecipt, paymentGatewayId, GetCreditCard(result.Data.Details.PaymentDetails, configuration), connectionConfiguration);
+            ConfirmPayment(configuration.PaymentId.Value, customerReceipt, paymentGatewayId, GetCreditCard(result.Data.Details.PaymentDetails, configuration), connectionConfiguration);
 
             return ProcessingState.PaymentCharged;
         }

@@ -37,10 +37,10 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks.Messages
     public class AmendCreditCardPaymentResult : PayworkMessage
     {
         [JsonProperty("amendTransactionResponse")]
-        public AmentCreditCardPaymentResultData Data { get; set; }
+        public AmendCreditCardPaymentResultData Data { get; set; }
     }
 
-    public class AmentCreditCardPaymentResultData
+    public class AmendCreditCardPaymentResultData
     {
         [JsonProperty("state")]
         public string State { get; set; }

@@ -56,8 +56,7 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks.Messages
 
         public Device GetTerminalById(string id)
         {
-            var deviceId = Data?.Devices?.FirstOrDefault(d => d.Identifier.SafeEquals(id));
-            return deviceId;
+            return Data?.Devices?.FirstOrDefault(d => d.Identifier.SafeEquals(id));
         }
     }
 

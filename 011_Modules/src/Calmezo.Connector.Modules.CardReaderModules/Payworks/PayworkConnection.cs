@@ -71,7 +71,7 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
 							{
 								if (typedMessage.IsAmendResult)
 								{
-									ProcessAmmendResult(lastMessage, configuration.PaymentId, configuration.CustomerName, GetCustomerReceiptData(lastMessage), GetPaymentGatewayId(lastMessage), connectionConfiguration);
+									ProcessAmendResult(lastMessage, configuration.PaymentId, configuration.CustomerName, GetCustomerReceiptData(lastMessage), GetPaymentGatewayId(lastMessage), connectionConfiguration);
 									break;
 								}
 							}
@@ -256,7 +256,7 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
 			};
 		}
 
-		private void ProcessAmmendResult(string response, Guid paymentId, string customerName, string receipt, string paymentGatewayId, ConnectionConfiguration configuration)
+		private void ProcessAmendResult(string response, Guid paymentId, string customerName, string receipt, string paymentGatewayId, ConnectionConfiguration configuration)
 		{
 			var result = Deserialize<AmendCreditCardPaymentResult>(response);
 			var state = result.Data.State.ToEnum<TransactionProcessDetailState>();

@@ -27,7 +27,7 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
 
         private static readonly PayworkPlugin DefaultInstance = new PayworkPlugin();
 
-        public override IEnumerable<string> SupportedDeviceTypes => (DeviceType).ToEnumerable();
+        public override IEnumerable<string> SupportedDeviceTypes => DeviceType.ToEnumerable();
 
         protected override PluginCommand CreatePluginCommand(object commandData)
         {
@@ -49,7 +49,6 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
         {
             Log.LogInfo("[Payworks] Plugin is being processed.", new { command });
 
-            var data = (DeviceCommand)command.InputData;
             var connection = new PayworksConnection(Log);
             var paymentConfiguration = GetPayworkConfiguration(command);
             var platformConnection = command.ConnectionConfiguration;
