@@ -32,9 +32,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Onity
                 $"{STX}{SEP}CN{Quantity}{SEP}{EncoderAddress}{SEP}E{SEP}{RoomNumber}{SEP} {SEP} {SEP} {SEP} {SEP} {SEP} {SEP}{CheckoutTime}{SEP} {SEP} {SEP} {SEP}{ETX}{LRC}";
 
             byte[] bytes = Encoding.UTF8.GetBytes(message);
-            byte[] encoded = bytes.Where(b => b != 194).ToArray();
-
-            return encoded;
+            return bytes.Where(b => b != 194).ToArray();
         }
     }
 }

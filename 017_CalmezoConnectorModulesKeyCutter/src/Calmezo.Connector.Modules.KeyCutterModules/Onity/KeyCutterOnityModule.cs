@@ -66,10 +66,10 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Onity
             var endUtc = (DateTime)data.EndUtc;
             DateTime endDateTime = Instant.FromDateTimeUtc(endUtc).InZone(timezone).ToDateTimeUnspecified();
 
-            var lockIds = ((JArray)data.LockIds).ToArray().Select(item => (string)((JValue)item).Value)
+            var lockId = ((JArray)data.LockIds).ToArray().Select(item => (string)((JValue)item).Value)
                 .FirstOrDefault();
 
-            return new OnityMessage(endDateTime, keyCutterId, lockIds, keyCount);
+            return new OnityMessage(endDateTime, keyCutterId, lockId, keyCount);
         }
 
         private void UpdatePluginCommand(PluginCommand command, DeviceCommand data)
