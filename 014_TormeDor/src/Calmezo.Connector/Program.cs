@@ -36,16 +36,15 @@ namespace Calmezo.Connector
                 }
             }
 
-            InitializeLoging();
+            InitializeLogging();
 
-            int exitCode = Default.Run(args);
-            return exitCode;
+            return Default.Run(args);
         }
 
         public Version FindCurrentVersion()
         {
-            var versionAttrribute = this.GetType().Assembly.GetCustomAttributes(false).OfType<AssemblyFileVersionAttribute>().FirstOrDefault();
-            return versionAttrribute.IfDefined(v => {
+            var versionAttribute = this.GetType().Assembly.GetCustomAttributes(false).OfType<AssemblyFileVersionAttribute>().FirstOrDefault();
+            return versionAttribute.IfDefined(v => {
                 Version.TryParse(v.Version, out var version);
                 return version;
             });
@@ -57,7 +56,7 @@ namespace Calmezo.Connector
             return entryAssembly.IfDefined(a => Path.GetDirectoryName(entryAssembly.Location));
         }
 
-        private static void InitializeLoging()
+        private static void InitializeLogging()
         {
             XmlConfigurator.Configure();
         }
@@ -69,10 +68,7 @@ namespace Calmezo.Connector
                 Environment.Exit(1);
             }
 
-            var task = this.WatchOrStartMainApp(args);
-
-            int exitCode = task.Result;
-            return exitCode;
+            return this.WatchOrStartMainApp(args).Result;
         }
 
         private Task<int> WatchOrStartMainApp(string[] args)
@@ -105,8 +101,7 @@ namespace Calmezo.Connector
                                     && p.Process.ProcessName.ToLowerInvariant().SafeEquals(currentProcess.ProcessName.ToLowerInvariant()))
                         .ToList();
 
-                    bool isAlreadyRunning = filtered.IsMultiple();
-                    return isAlreadyRunning;
+                    return filtered.IsMultiple();
                 }
             }
             catch (Exception e)

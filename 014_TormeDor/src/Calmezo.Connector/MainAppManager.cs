@@ -245,9 +245,7 @@ namespace Calmezo.Connector
             const string mainFileName = "CalmezoConnector.exe";
 
             var startDirPath = Program.Default.GetStartDirPath();
-            string exeFilePath = Path.Combine(startDirPath, mainFileName);
-
-            return exeFilePath;
+            return Path.Combine(startDirPath, mainFileName);
         }
 
         private string GetExplicitMainAppExeFilePath()
