@@ -39,11 +39,11 @@ namespace Calmezo.Connector.Modules.PrintingModule
 
                 string printSettings = "-print-settings \"none\"";
 
-                string silentDay = "-silent";
+                string silentMode = "-silent";
 
                 string path = "\"" + filePath + "\"";
 
-                var argument = new[] { printerParameter, printSettings, silentDay, path };
+                var argument = new[] { printerParameter, printSettings, silentMode, path };
 
                 string executablePath = Path.Combine(SumatraDirectory, "SumatraPDF.exe");
 
