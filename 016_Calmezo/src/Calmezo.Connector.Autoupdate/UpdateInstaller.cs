@@ -111,7 +111,7 @@ namespace Calmezo.Connector.Autoupdate
             InstallErrorOccurred.Raise(this, args);
         }
 
-        private Task DownloadAndInstallAsync(string sourceUrl)
+        private Task DownloadAndInstallAsync(string version)
         {
             if (workerCancellationSource.IsCancellationRequested)
             {
@@ -207,8 +207,7 @@ namespace Calmezo.Connector.Autoupdate
                 return rootDir;
             }
             
-            rootDir = InstallationDirectory.GetApplicationRootDirectory();
-            return rootDir;
+            return InstallationDirectory.GetApplicationRootDirectory();
         }
 
         private string DownloadCore(string version, CancellationToken cancelToken)
@@ -220,8 +219,7 @@ namespace Calmezo.Connector.Autoupdate
                 downloader.DownloadStarted += Downloader_DownloadStarted;
                 downloader.DownloadEnded += Downloader_DownloadEnded;
                 downloader.DownloadProgressChanged += Downloader_DownloadProgressChanged;
-                var packageFilePath = downloader.Download(version, cancelToken);
-                return packageFilePath;
+                return downloader.Download(version, cancelToken);
             }
             finally
             {

@@ -84,7 +84,6 @@ namespace Calmezo.Connector.Autoupdate
             var downloadUrl = apiClient.GetAppPackageDataDownloadUrl(version);
             var wasCompleted = false;
             var filePath = PrepareTargetFilePath(version);
-            var getTask = (Task)null;
             using (var wc = new WebClient())
             {
                 cancelToken.Register(wc.CancelAsync);
@@ -99,8 +98,7 @@ namespace Calmezo.Connector.Autoupdate
                 {
                     wc.DownloadFileCompleted += downloadCompletedHandler;
                     wc.DownloadProgressChanged += DownloadClientDownloadProgressChanged;
-                    getTask = wc.DownloadFileTaskAsync(downloadUrl, filePath);
-                    getTask.Wait();
+                    wc.DownloadFileTaskAsync(downloadUrl, filePath).Wait();
                 }
                 finally
                 {
@@ -117,16 +115,15 @@ namespace Calmezo.Connector.Autoupdate
             OnDownloadProgressChanged(e);
         }
 
-        private string PrepareTargetFilePath(string sourceUrl)
+        private string PrepareTargetFilePath(string version)
         {
-            var fileName = Path.GetFileName(sourceUrl);
+            var fileName = Path.GetFileName(version);
             if (fileName.IsEmptyOrWhitespace())
             {
                 fileName = "UpdatePackage.zip";
             }
 
-            var directoryPath = TargetDirectoryPath;
-            var filePath = Path.Combine(directoryPath, fileName);
+            var filePath = Path.Combine(TargetDirectoryPath, fileName);
             IOHelper.EnsureDirectoryForFile(filePath);
             IOHelper.DeleteFileIfExists(filePath);
             return filePath;

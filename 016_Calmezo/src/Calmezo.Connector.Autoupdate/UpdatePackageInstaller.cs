@@ -134,11 +134,11 @@ namespace Calmezo.Connector.Autoupdate {
 			if(!File.Exists(executableFilePath)) {
 				return null;
 			}
-			var version_info = System.Diagnostics.FileVersionInfo.GetVersionInfo(executableFilePath);
+			var versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(executableFilePath);
 			
 			// Inspite of AssemblyVersion, FileVersion or ProductVersion,
 			// ProductVersion gives the best results.
-			string versionString = version_info.ProductVersion;
+			string versionString = versionInfo.ProductVersion;
 
 			if(!executableFilePath.IsEmptyOrWhitespace()) {
 				return versionString.ToVersion();

@@ -11,7 +11,7 @@ namespace Calmezo.Connector.Autoupdate
 {
     public class AutoUpdateManager : IDisposable
     {
-        public static readonly TimeSpan DefaulPollingInterval = 5.Minutes();
+        public static readonly TimeSpan DefaultPollingInterval = 5.Minutes();
 
         protected readonly ReaderWriterLockSlim Locker = new ReaderWriterLockSlim(
             LockRecursionPolicy.SupportsRecursion);
@@ -119,7 +119,7 @@ namespace Calmezo.Connector.Autoupdate
         [MethodImpl(MethodImplOptions.Synchronized)]
         private void RecreatePollingTimer()
         {
-            var interval = DefaulPollingInterval.TotalMilliseconds;
+            var interval = DefaultPollingInterval.TotalMilliseconds;
             var oldTimer = pollingTimer;
             if (oldTimer != null)
             {
