@@ -20,7 +20,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.AssaAbloyVision
             { "R", KeyCutterMessages.SpaceDoesNotExistInLockSoftwareErrorMessage.Get() },
             { "D", KeyCutterMessages.CheckInTimeErrorErrorMessage.Get() },
             { "O", KeyCutterMessages.CheckOutTimeErrorErrorMessage.Get() },
-            { "T", KeyCutterMessages.VisionUserTypeJsonInccorectErrorMessage.Get() },
+            { "T", KeyCutterMessages.VisionUserTypeJsonIncorrectErrorMessage.Get() },
             { "U", KeyCutterMessages.VisionUserGroupJsonIncorrectErrorMessage.Get() },
             { "J", KeyCutterMessages.LockSoftwareProblemErrorMessage.Get("Error with J field.") },
             { "S", KeyCutterMessages.LockSoftwareProblemErrorMessage.Get("Error with S field.") },

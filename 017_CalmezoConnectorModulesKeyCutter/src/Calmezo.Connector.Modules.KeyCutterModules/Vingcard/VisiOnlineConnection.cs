@@ -125,9 +125,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Vingcard
             using (var md5 = System.Security.Cryptography.MD5.Create())
             {
                 var inputBytes = System.Text.Encoding.UTF8.GetBytes(input);
-                var hashBytes = md5.ComputeHash(inputBytes);
-
-                return hashBytes;
+                return md5.ComputeHash(inputBytes);
             }
         }
 
@@ -191,8 +189,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Vingcard
 
             try
             {
-                var response = (HttpWebResponse) request.GetResponse();
-                return response;
+                return (HttpWebResponse) request.GetResponse();
             }
             catch (WebException e) when (e.Response != null)
             {
@@ -230,21 +227,21 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Vingcard
             }
 
             var url = ApiBaseUrlString + endpoint;
-            var body_string = "";
+            var bodyString = "";
 
             if (body != null)
             {
-                body_string = JsonConvert.SerializeObject(body);
+                bodyString = JsonConvert.SerializeObject(body);
             }
 
-            var request = CreateRequest(url, method, body_string);
+            var request = CreateRequest(url, method, bodyString);
 
             if (signRequest)
             {
                 SignRequest(request, method, url);
             }
 
-            var response = GetResponseForRequest(request, body_string);
+            var response = GetResponseForRequest(request, bodyString);
             if (response == null)
             {
                 error = new Error("Connection could not be established.", "The server could not be found.");

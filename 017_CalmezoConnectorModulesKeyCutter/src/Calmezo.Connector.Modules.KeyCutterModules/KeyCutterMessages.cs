@@ -34,7 +34,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules
         public static readonly KeyCutterMessage SpaceDoesNotExistInLockSoftwareErrorMessage = new KeyCutterMessage("The space does not exist in the lock software.");
         public static readonly KeyCutterMessage CheckInTimeErrorErrorMessage = new KeyCutterMessage("The check-in time is invalid.");
         public static readonly KeyCutterMessage CheckOutTimeErrorErrorMessage = new KeyCutterMessage("The check-out time is invalid.");
-        public static readonly KeyCutterMessage VisionUserTypeJsonInccorectErrorMessage = new KeyCutterMessage("The Vision user type is incorrect.");
+        public static readonly KeyCutterMessage VisionUserTypeJsonIncorrectErrorMessage = new KeyCutterMessage("The Vision user type is incorrect.");
         public static readonly KeyCutterMessage VisionUserGroupJsonIncorrectErrorMessage = new KeyCutterMessage("The Vision user group is incorrect.");
         public static readonly KeyCutterMessage MissingInformationErrorMessage = new KeyCutterMessage("Missing information:");
         public static readonly KeyCutterMessage LockSoftwareCannotCommunicateToEncoderErrorMessage = new KeyCutterMessage("The lock software cannot communicate with the encoder.");

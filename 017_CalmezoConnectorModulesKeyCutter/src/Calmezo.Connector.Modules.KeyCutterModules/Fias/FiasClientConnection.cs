@@ -148,8 +148,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Fias
                 .Where(b => b != endOfMessageTransmission && b != startOfMessageTransmission)
                 .ToArray();
 
-            var response = System.Text.Encoding.ASCII.GetString(stripped);
-            return response;
+            return System.Text.Encoding.ASCII.GetString(stripped);
         }
     }
 }

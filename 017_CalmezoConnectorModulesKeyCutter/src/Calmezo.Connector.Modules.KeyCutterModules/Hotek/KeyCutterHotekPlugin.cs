@@ -70,7 +70,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Hotek
         protected IEnumerable<HotekMessage> GetMessages(DeviceCommand deviceCommand)
         {
             var commandData = this.GetCommandData(deviceCommand);
-            var roomKey = commandData.KeyCutterData;
+            var keyCutterData = commandData.KeyCutterData;
             var timeZone = this.HostInfo.LocalTimeZone;
 
             /*
@@ -103,7 +103,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Hotek
                     string.Empty);
             }
 
-            if (roomKey.EncoderKeys != false)
+            if (keyCutterData.EncoderKeys != false)
             {
                 foreach (var keyOrder in Enumerable.Range(1, commandData.KeyCount))
                 {

@@ -79,13 +79,13 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Vingcard
 
         private void ExecuteCommandWithConnection(dynamic data, VisiOnlineConnection connection, PluginLogger logger)
         {
-            bool endAsNochekout = data.KeyCutterData != null;
+            bool endAsNoCheckout = data.KeyCutterData != null;
             DateTimeZone timeZone = HostInfo.LocalTimeZone;
             string keyCutterId = data.KeyCutterId;
 
             int keyCount = data.KeyCount;
 
-            DateTime expirationDateUtc = endAsNochekout.Match<DateTime>(
+            DateTime expirationDateUtc = endAsNoCheckout.Match<DateTime>(
                 t => data.EndUtc,
                 f => data.ValidityEndUtc);
             DateTime expirationDate = expirationDateUtc.FromUtc(timeZone);

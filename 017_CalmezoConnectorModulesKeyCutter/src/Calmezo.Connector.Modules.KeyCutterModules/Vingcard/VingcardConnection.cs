@@ -89,8 +89,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Vingcard
             using (var md5 = MD5.Create())
             {
                 var inputBytes = Encoding.UTF8.GetBytes(input);
-                var hash = md5.ComputeHash(inputBytes);
-                return hash;
+                return md5.ComputeHash(inputBytes);
             }
         }
 
