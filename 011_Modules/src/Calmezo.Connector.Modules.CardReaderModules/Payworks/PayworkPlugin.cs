@@ -77,7 +77,7 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
                     }
                     else
                     {
-                        client.UpdatePreauthorizationState(new UpdatePreauthorizationtStateParameters(
+                        client.UpdatePreauthorizationState(new UpdatePreauthorizationStateParameters(
                             paymentConfiguration.PreauthorizationId.Value,
                             PreauthorizationState.Failed, 
                             payworkError.IfDefined(e => e.PaymentGatewayId), 

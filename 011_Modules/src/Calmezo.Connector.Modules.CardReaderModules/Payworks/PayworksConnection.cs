@@ -301,7 +301,7 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
 
             var api = new RestApiClient(connection.PlatformAddress, connection.ClientToken, connection.AccessToken);
 
-            api.UpdatePreauthorizationState(new UpdatePreauthorizationtStateParameters(id, PreauthorizationState.Chargeable, paymentGatewayId, creditCard));
+            api.UpdatePreauthorizationState(new UpdatePreauthorizationStateParameters(id, PreauthorizationState.Chargeable, paymentGatewayId, creditCard));
         }
 
         private void Send(WebSocket socket, PayworkMessage message)

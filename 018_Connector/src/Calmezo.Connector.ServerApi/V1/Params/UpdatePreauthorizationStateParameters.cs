@@ -2,9 +2,9 @@ using System;
 
 namespace Calmezo.Connector.ServerApi.V1.Params
 {
-    public sealed class UpdatePreauthorizationtStateParameters
+    public sealed class UpdatePreauthorizationStateParameters
     {
-        public UpdatePreauthorizationtStateParameters(Guid preauthorizationId, PreauthorizationState state, string paymentGatewayId, CreditCard creditCard = null)
+        public UpdatePreauthorizationStateParameters(Guid preauthorizationId, PreauthorizationState state, string paymentGatewayId, CreditCard creditCard = null)
         {
             PreauthorizationId = preauthorizationId;
             State = state.ToString();

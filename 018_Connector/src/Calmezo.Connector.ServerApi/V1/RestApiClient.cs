@@ -98,7 +98,7 @@ namespace Calmezo.Connector.ServerApi.V1
             }
         }
 
-        public void UpdatePreauthorizationState(UpdatePreauthorizationtStateParameters parameters)
+        public void UpdatePreauthorizationState(UpdatePreauthorizationStateParameters parameters)
         {
             var response = PostJson<object>(GetURL(UpdatePreauthorizationStateURL), parameters);
 
