@@ -46,7 +46,7 @@ namespace Calmezo.Connector.Tests
             Device = new { Id = "device-" + id, Name = id, Type = deviceType }, Data = data ?? new { }
         });
 
-        bool Eventually(Func<bool> condition) => X.BusyWait(TimeSpan.FromSeconds(15), condition, 20);
+        bool Eventually(Func<bool> condition) => Helpers.BusyWait(TimeSpan.FromSeconds(15), condition, 20);
 
         [Fact]
         public void SignsInDownloadsOnConnectDispatchesAndReportsStates()

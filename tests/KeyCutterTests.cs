@@ -165,7 +165,7 @@ namespace Calmezo.Connector.Tests
             using (var lockSystem = new FiasLockSystemClientStandin("101") { Output = l => { } })
             {
                 lockSystem.Connect("127.0.0.1", port);
-                Assert.True(X.BusyWait(TimeSpan.FromSeconds(5), () => { lock (lockSystem.Received) return lockSystem.Received.Count(m => m.StartsWith("LA|")) >= 2; }));
+                Assert.True(Helpers.BusyWait(TimeSpan.FromSeconds(5), () => { lock (lockSystem.Received) return lockSystem.Received.Count(m => m.StartsWith("LA|")) >= 2; }));
 
                 var made = PluginRun.Run(new FiasPlugin(), "FiasProtocol", KeyData(port, "101"), server);
                 Assert.True(made != null, string.Join(" / ", lockSystem.Received));

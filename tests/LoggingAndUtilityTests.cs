@@ -35,7 +35,7 @@ namespace Calmezo.Connector.Tests
 
         public Tuple<string, string>[] WaitFor(int count)
         {
-            X.BusyWait(TimeSpan.FromSeconds(10), () => { lock (Posts) return Posts.Count >= count; }, 20);
+            Helpers.BusyWait(TimeSpan.FromSeconds(10), () => { lock (Posts) return Posts.Count >= count; }, 20);
             lock (Posts) return Posts.ToArray();
         }
 
@@ -174,12 +174,12 @@ namespace Calmezo.Connector.Tests
             var processed = new List<int>();
             Exception reported = null;
             var processor = new AsyncQueueProcessor<int>(i => { if (i == 2) throw new InvalidOperationException("item 2"); lock (processed) processed.Add(i); });
-            processor.UnhandledExceptionThrown += (s, e) => { reported = e.Exception; ((HandelableExceptionEventArgs)e).Handled = true; };
+            processor.UnhandledExceptionThrown += (s, e) => { reported = e.Exception; ((HandleableExceptionEventArgs)e).Handled = true; };
 
             processor.Enqueue(1);
             processor.Enqueue(2);
 
-            Assert.True(X.BusyWait(TimeSpan.FromSeconds(5), () => reported != null));
+            Assert.True(Helpers.BusyWait(TimeSpan.FromSeconds(5), () => reported != null));
             Assert.Equal("item 2", reported.Message);
             Assert.Equal(new[] { 1 }, processed);
         }

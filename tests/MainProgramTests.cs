@@ -67,7 +67,7 @@ namespace Calmezo.Connector.Tests
                 connector.BeginErrorReadLine();
                 try
                 {
-                    Assert.True(X.BusyWait(TimeSpan.FromSeconds(60), () => connector.HasExited || new[] { "copies", "unknown", "rejected" }.All(id => platform.StateOf(id) == "Processed" || platform.StateOf(id) == "Error"), 100), output.ToString());
+                    Assert.True(Helpers.BusyWait(TimeSpan.FromSeconds(60), () => connector.HasExited || new[] { "copies", "unknown", "rejected" }.All(id => platform.StateOf(id) == "Processed" || platform.StateOf(id) == "Error"), 100), output.ToString());
                     Assert.False(connector.HasExited, output.ToString());
 
                     // FIAS server mode: a lock system connecting again replaces its earlier connection.
@@ -77,7 +77,7 @@ namespace Calmezo.Connector.Tests
                         foreach (var client in new[] { earlier, lockSystem })
                         {
                             client.Connect("127.0.0.1", settings.PortNumber);
-                            Assert.True(X.BusyWait(TimeSpan.FromSeconds(10), () => { lock (client.Received) return client.Received.Count(m => m.StartsWith("LA|")) >= 2; }, 50));
+                            Assert.True(Helpers.BusyWait(TimeSpan.FromSeconds(10), () => { lock (client.Received) return client.Received.Count(m => m.StartsWith("LA|")) >= 2; }, 50));
                         }
 
                         platform.AddCommands(new JArray(JObject.FromObject(new
@@ -85,7 +85,7 @@ namespace Calmezo.Connector.Tests
                             Id = "key", State = "Pending", CreatedUtc = "2026-12-10T10:00:00Z", Device = new { Id = "fias", Name = "FIAS", Type = "FiasProtocol" },
                             Data = new { KeyCutterId = "7", KeyCount = 1, StartUtc = "2026-12-10T13:00:00Z", EndUtc = "2026-12-12T09:00:00Z", LockIds = new[] { "101" }, KeyCutterData = "{}" }
                         })));
-                        Assert.True(X.BusyWait(TimeSpan.FromSeconds(30), () => connector.HasExited || platform.StateOf("key") == "Processed", 100), output.ToString());
+                        Assert.True(Helpers.BusyWait(TimeSpan.FromSeconds(30), () => connector.HasExited || platform.StateOf("key") == "Processed", 100), output.ToString());
                         Assert.False(connector.HasExited, output.ToString());
                     }
                 }

@@ -37,7 +37,7 @@ namespace Calmezo.Connector.Tests
             processor.AcceptCommand(Command("ok"));
             processor.AcceptCommand(Command("bad"));
 
-            Assert.True(X.BusyWait(TimeSpan.FromSeconds(5), () => processor.CommandsCount == 0 && states.Count == 6));
+            Assert.True(Helpers.BusyWait(TimeSpan.FromSeconds(5), () => processor.CommandsCount == 0 && states.Count == 6));
             Assert.Equal(new[] { "ok:Received", "ok:Processing", "ok:Processed" }, states.Where(s => s.StartsWith("ok")));
             Assert.Equal(new[] { "bad:Received", "bad:Processing", "bad:Error" }, states.Where(s => s.StartsWith("bad")));
         }
@@ -50,7 +50,7 @@ namespace Calmezo.Connector.Tests
             var processor = new PluginCommandProcessor(c => gate.Wait(5000), () => host);
 
             processor.AcceptCommand(Command("first"));
-            Assert.True(X.BusyWait(TimeSpan.FromSeconds(5), () => processor.GetCommands()[0].State == PluginCommandState.Processing));
+            Assert.True(Helpers.BusyWait(TimeSpan.FromSeconds(5), () => processor.GetCommands()[0].State == PluginCommandState.Processing));
             processor.AcceptCommand(Command("second"));
             var repeated = Command("second");
             repeated.DisplayName = "renamed";
@@ -81,7 +81,7 @@ namespace Calmezo.Connector.Tests
             Assert.Equal(PluginCommandState.Error, processor.GetCommands().Single(c => c.Id == "second").State);
             gate.Set();
 
-            Assert.True(X.BusyWait(TimeSpan.FromSeconds(5), () => processor.CommandsCount == 1));
+            Assert.True(Helpers.BusyWait(TimeSpan.FromSeconds(5), () => processor.CommandsCount == 1));
             Thread.Sleep(200);
             var calls = hostCalls;
             Thread.Sleep(500);

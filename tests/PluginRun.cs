@@ -28,7 +28,7 @@ namespace Calmezo.Connector.Tests
             });
             plugin.AcceptCommandData(JsonConvert.DeserializeObject<DeviceCommand>(json), server, platform);
 
-            X.BusyWait(TimeSpan.FromSeconds(20), () => final != null, 20);
+            Helpers.BusyWait(TimeSpan.FromSeconds(20), () => final != null, 20);
             manager.UnloadPlugin(plugin);
             return final;
         }

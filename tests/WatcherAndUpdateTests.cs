@@ -68,7 +68,7 @@ namespace Calmezo.Connector.Tests
             UseShellExecute = false, WorkingDirectory = Path.Combine(root, "v_" + Version), RedirectStandardOutput = true, RedirectStandardError = true
         });
 
-        static bool Eventually(Func<bool> condition) => X.BusyWait(TimeSpan.FromSeconds(30), condition, 100);
+        static bool Eventually(Func<bool> condition) => Helpers.BusyWait(TimeSpan.FromSeconds(30), condition, 100);
 
         static void RequestRestart()
         {
@@ -160,15 +160,15 @@ namespace Calmezo.Connector.Tests
                 silentStore.Start();
                 ApiClient.DefaultPlatformAddress = $"http://127.0.0.1:{((System.Net.IPEndPoint)silentStore.LocalEndpoint).Port}";
                 updates.Installer.RequestDownloadAndInstall("0.1.123.1");
-                Assert.True(X.BusyWait(TimeSpan.FromSeconds(10), () => silentStore.Pending(), 20));
+                Assert.True(Helpers.BusyWait(TimeSpan.FromSeconds(10), () => silentStore.Pending(), 20));
                 updates.Installer.CancelAsync();
-                Assert.True(X.BusyWait(TimeSpan.FromSeconds(10), () => !updates.Installer.IsRunning, 20));
+                Assert.True(Helpers.BusyWait(TimeSpan.FromSeconds(10), () => !updates.Installer.IsRunning, 20));
                 silentStore.Stop();
 
                 ApiClient.DefaultPlatformAddress = standin.Address;
                 updates.FeedDownloader.RequestCheckForUpdate();
 
-                Assert.True(X.BusyWait(TimeSpan.FromSeconds(30), () => result != null, 50));
+                Assert.True(Helpers.BusyWait(TimeSpan.FromSeconds(30), () => result != null, 50));
                 Assert.True(result.Succeeded, result.ThrownException?.ToString());
                 Assert.Equal(new Version("0.1.123.1"), result.PackageVersion);
                 Assert.True(File.Exists(Path.Combine(root, "v_0.1.123.1", "CalmezoConnectorWatcher.exe")));

@@ -262,7 +262,7 @@ namespace Calmezo.Connector
              {
                  try
                  {
-                     X.FlaggedAction(ref processingCommandsFlag, () =>
+                     Helpers.FlaggedAction(ref processingCommandsFlag, () =>
                      {
                          OnIsDownloadingCommandsChanged(EventArgs.Empty);
                          DownloadAndProcessActiveCommandsCore();

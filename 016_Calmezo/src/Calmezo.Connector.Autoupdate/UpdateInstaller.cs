@@ -120,7 +120,7 @@ namespace Calmezo.Connector.Autoupdate
 
             var ct = workerCancellationSource.Token;
             var task = new Task(() => DownloadAndInstallWorker(ct), ct);
-            X.CriticalAction(() =>
+            Helpers.CriticalAction(() =>
             {
                 Worker = task;
                 task.Start();

@@ -40,13 +40,13 @@ namespace Calmezo.Connector.Autoupdate
                 }
                 catch (Exception ex)
                 {
-                    X.StoreException(ref thrownException, ex);
+                    Helpers.StoreException(ref thrownException, ex);
                     OnErrorOccurred(new ExceptionEventArgs(ex));
                 }
             }
             catch (Exception ex)
             {
-                X.StoreException(ref thrownException, ex);
+                Helpers.StoreException(ref thrownException, ex);
             }
             finally
             {

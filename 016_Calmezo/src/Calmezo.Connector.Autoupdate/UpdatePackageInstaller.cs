@@ -64,7 +64,7 @@ namespace Calmezo.Connector.Autoupdate {
 			}
 			catch(Exception x) {
 				// Store the exception
-				X.StoreException(ref ex, x);
+				Helpers.StoreException(ref ex, x);
 				
 				OnInstallErrorOccurred(new ExceptionEventArgs(x));
 			}

@@ -49,7 +49,7 @@ namespace Calmezo.Connector.Modularity.Fias
                 var received = Socket.Receive(Buffer);
                 var message = this.ParseResponse(Buffer.Take(received).ToArray());
 
-                if (!message.Trimed().IsEmptyOrWhitespace())
+                if (!message.Trimmed().IsEmptyOrWhitespace())
                 {
                     return message;
                 }

@@ -65,7 +65,7 @@ namespace Calmezo.Connector.ServerApi.V1
 				address = DefaultPlatformAddress;
 
 			if (Check.IsNotNull(address))
-				address = address.Trimed().RemoveTrailingChars('/');
+				address = address.Trimmed().RemoveTrailingChars('/');
 
 			return address;
 		}

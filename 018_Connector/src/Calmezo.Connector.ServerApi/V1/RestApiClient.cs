@@ -125,7 +125,7 @@ namespace Calmezo.Connector.ServerApi.V1
                 address = DefaultPlatformAddress;
             }
 
-            return address.IfDefined(r => r.Trimed().RemoveTrailingChars('/'));
+            return address.IfDefined(r => r.Trimmed().RemoveTrailingChars('/'));
         }
 
         IRestClient CreateJsonRestClient(string url)

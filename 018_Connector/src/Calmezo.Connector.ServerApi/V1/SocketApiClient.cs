@@ -224,7 +224,7 @@ namespace Calmezo.Connector.ServerApi.V1
                 address = DefaultPlatformAddress;
             }
 
-            return address.Trimed().RemoveTrailingChars('/');
+            return address.Trimmed().RemoveTrailingChars('/');
         }
 
         string GetWebSocketUrl()

@@ -126,7 +126,7 @@ namespace Calmezo.Connector
                        .RemoveTrailingChars(leadingAndTralingChar);
         }
 
-        public static string Trimed(this string self)
+        public static string Trimmed(this string self)
         {
             if(Check.IsNull(self)) { return null; }
             return self.Trim();

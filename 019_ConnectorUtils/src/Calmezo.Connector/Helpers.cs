@@ -4,7 +4,7 @@ using System.Threading;
 
 namespace Calmezo.Connector
 {
-    public static class X
+    public static class Helpers
     {
         #region NotNull
 
@@ -69,7 +69,7 @@ namespace Calmezo.Connector
 
         #endregion
 
-        #region CritialAction
+        #region CriticalAction
 
         public static void CriticalAction(Action action)
         {

@@ -400,7 +400,7 @@ namespace Calmezo.Connector.Threading
             var lockEntered = false;
             try
             {
-                X.CriticalAction(
+                Helpers.CriticalAction(
                     () =>
                     {
                         lockEntered = tryEnterLockFunc(self, timeout);
@@ -414,7 +414,7 @@ namespace Calmezo.Connector.Threading
             }
             finally
             {
-                X.CriticalAction(
+                Helpers.CriticalAction(
                     () =>
                     {
                         if (lockEntered)

@@ -97,10 +97,10 @@ namespace Calmezo.Connector
 
         public static T GetOrElse<K, T>(this Dictionary<K, T> d, K key, T otherwise = default(T))
         {
-            T ci;
-            if (((object)key).IsNotNull() && d.TryGetValue(key, out ci))
+            T value;
+            if (key.IsNotNull() && d.TryGetValue(key, out value))
             {
-                return ci;
+                return value;
             }
 
             return otherwise;

@@ -115,7 +115,7 @@ namespace Calmezo.Connector.Collections
 
 		public virtual void SilentAction(System.Action action, bool forceNotifyReset)
 		{
-			X.IncrementAction(ref isCollectionChangedSuppressed, action);
+			Helpers.IncrementAction(ref isCollectionChangedSuppressed, action);
 
 			if (forceNotifyReset)
 			{

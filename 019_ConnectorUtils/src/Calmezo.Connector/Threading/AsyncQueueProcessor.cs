@@ -30,7 +30,7 @@ namespace Calmezo.Connector.Threading
             EnsureDequeueProcess();
         }
 
-        protected virtual void OnUnhandledExceptionThrown(HandelableExceptionEventArgs args)
+        protected virtual void OnUnhandledExceptionThrown(HandleableExceptionEventArgs args)
         {
             UnhandledExceptionThrown.Raise(this, args);
         }
@@ -61,7 +61,7 @@ namespace Calmezo.Connector.Threading
                     }
                     catch (Exception ex)
                     {
-                        var args = new HandelableExceptionEventArgs(ex);
+                        var args = new HandleableExceptionEventArgs(ex);
                         OnUnhandledExceptionThrown(args);
                         if (!args.Handled)
                         {
