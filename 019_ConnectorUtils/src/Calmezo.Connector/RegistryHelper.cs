@@ -15,7 +15,7 @@ namespace Calmezo.Connector
 
         public static void AccessCurrentUserNode(string path, Action<RegistryKey> registryNodeAction, Action registryNodeNotFoundAction)
         {
-            AccessRegitryNodeForRead(RegistryHive.CurrentUser, path, registryNodeAction, registryNodeNotFoundAction);
+            AccessRegistryNodeForRead(RegistryHive.CurrentUser, path, registryNodeAction, registryNodeNotFoundAction);
         }
 
         public static void AccessCurrentUserNodeForWrite(string path, Action<RegistryKey> registryNodeAction)
@@ -25,7 +25,7 @@ namespace Calmezo.Connector
 
         public static void AccessCurrentUserNodeForWrite(string path, Action<RegistryKey> registryNodeAction, Action registryNodeNotFoundAction)
         {
-            AccessRegitryNodeForWrite(RegistryHive.CurrentUser, path, registryNodeAction, registryNodeNotFoundAction);
+            AccessRegistryNodeForWrite(RegistryHive.CurrentUser, path, registryNodeAction, registryNodeNotFoundAction);
         }
 
         public static void AccessLocalMachineNode(string path, Action<RegistryKey> registryNodeAction)
@@ -35,23 +35,23 @@ namespace Calmezo.Connector
 
         public static void AccessLocalMachineNode(string path, Action<RegistryKey> registryNodeAction, Action registryNodeNotFoundAction)
         {
-            AccessRegitryNodeForRead(RegistryHive.LocalMachine, path, registryNodeAction, registryNodeNotFoundAction);
+            AccessRegistryNodeForRead(RegistryHive.LocalMachine, path, registryNodeAction, registryNodeNotFoundAction);
         }
 
-        public static void AccessRegitryNode(RegistryHive hive, string path, bool writable,
+        public static void AccessRegistryNode(RegistryHive hive, string path, bool writable,
             Action<RegistryKey> registryNodeAction)
         {
-            AccessRegitryNode(hive, path, writable, registryNodeAction, null);
+            AccessRegistryNode(hive, path, writable, registryNodeAction, null);
         }
 
-        public static void AccessRegitryNode(RegistryHive hive, string path, bool writable, Action<RegistryKey> registryNodeAction,
+        public static void AccessRegistryNode(RegistryHive hive, string path, bool writable, Action<RegistryKey> registryNodeAction,
             Action registryNodeNotFoundAction)
         {
             if (registryNodeAction == null) { throw new ArgumentNullException("registryNodeAction"); }
-            var registryNodeNotFoundActionNN = registryNodeNotFoundAction ?? (() => { });
+            var registryNodeNotFoundActionOrNoop = registryNodeNotFoundAction ?? (() => { });
 
             var root = GetRegistryHiveRoot(hive);
-            if (root == null) { registryNodeNotFoundActionNN(); return; }
+            if (root == null) { registryNodeNotFoundActionOrNoop(); return; }
 
             RegistryKey node = null;
             try
@@ -68,7 +68,7 @@ namespace Calmezo.Connector
                 }
                 else
                 {
-                    registryNodeNotFoundActionNN();
+                    registryNodeNotFoundActionOrNoop();
                 }
             }
             finally
@@ -77,26 +77,26 @@ namespace Calmezo.Connector
             }
         }
 
-        public static void AccessRegitryNodeForRead(RegistryHive hive, string path, Action<RegistryKey> registryNodeAction)
+        public static void AccessRegistryNodeForRead(RegistryHive hive, string path, Action<RegistryKey> registryNodeAction)
         {
-            AccessRegitryNodeForRead(hive, path, registryNodeAction, null);
+            AccessRegistryNodeForRead(hive, path, registryNodeAction, null);
         }
 
-        public static void AccessRegitryNodeForRead(RegistryHive hive, string path, Action<RegistryKey> registryNodeAction,
+        public static void AccessRegistryNodeForRead(RegistryHive hive, string path, Action<RegistryKey> registryNodeAction,
             Action registryNodeNotFoundAction)
         {
-            AccessRegitryNode(hive, path, false, registryNodeAction, registryNodeNotFoundAction);
+            AccessRegistryNode(hive, path, false, registryNodeAction, registryNodeNotFoundAction);
         }
 
-        public static void AccessRegitryNodeForWrite(RegistryHive hive, string path, Action<RegistryKey> registryNodeAction)
+        public static void AccessRegistryNodeForWrite(RegistryHive hive, string path, Action<RegistryKey> registryNodeAction)
         {
-            AccessRegitryNodeForWrite(hive, path, registryNodeAction, null);
+            AccessRegistryNodeForWrite(hive, path, registryNodeAction, null);
         }
 
-        public static void AccessRegitryNodeForWrite(RegistryHive hive, string path, Action<RegistryKey> registryNodeAction,
+        public static void AccessRegistryNodeForWrite(RegistryHive hive, string path, Action<RegistryKey> registryNodeAction,
             Action registryNodeNotFoundAction)
         {
-            AccessRegitryNode(hive, path, true, registryNodeAction, registryNodeNotFoundAction);
+            AccessRegistryNode(hive, path, true, registryNodeAction, registryNodeNotFoundAction);
         }
 
         public static string CombinePath(params string[] paths)

@@ -24,7 +24,7 @@ namespace Calmezo.Connector
         public static string[] SplitIntoWords(this string self)
         {
             if (Check.IsNull(self)) { return new string[] { }; }
-            var words = self.Split(new[] 
+            return self.Split(new[] 
             { 
                  ' ', 
                  '\a',
@@ -38,33 +38,32 @@ namespace Calmezo.Connector
                  '-',
                  ':', 
             }, StringSplitOptions.RemoveEmptyEntries);
-            return words;
         }
 
         public static bool InvariantlyStartsWith(this string self, string other)
         {
-            var x = self.IsNull();
-            var y = other.IsNull();
-            if (x && y) { return true; }
-            if (x != y) { return false; }
+            var selfIsNull = self.IsNull();
+            var otherIsNull = other.IsNull();
+            if (selfIsNull && otherIsNull) { return true; }
+            if (selfIsNull != otherIsNull) { return false; }
             return self.StartsWith(other, StringComparison.InvariantCultureIgnoreCase);
         }
 
         public static bool InvariantlyEndsWith(this string self, string other)
         {
-            var x = self.IsNull();
-            var y = other.IsNull();
-            if (x && y) { return true; }
-            if (x != y) { return false; }
+            var selfIsNull = self.IsNull();
+            var otherIsNull = other.IsNull();
+            if (selfIsNull && otherIsNull) { return true; }
+            if (selfIsNull != otherIsNull) { return false; }
             return self.EndsWith(other, StringComparison.InvariantCultureIgnoreCase);
         }
 
         public static bool InvariantlyEquals(this string self, string other)
         {
-            var x = self.IsNull();
-            var y = other.IsNull();
-            if (x && y) { return true; }
-            if (x != y) { return false; }
+            var selfIsNull = self.IsNull();
+            var otherIsNull = other.IsNull();
+            if (selfIsNull && otherIsNull) { return true; }
+            if (selfIsNull != otherIsNull) { return false; }
             return string.Compare(self, other, StringComparison.InvariantCultureIgnoreCase) == 0;
         }
 
@@ -120,10 +119,10 @@ namespace Calmezo.Connector
             return source.Substring(0, i + 1);
         }
 
-        public static string RemoveLeadingAndTrailingChars(this string self, char leadingAndTralingChar)
+        public static string RemoveLeadingAndTrailingChars(this string self, char leadingAndTrailingChar)
         {
-            return self.RemoveLeadingChars(leadingAndTralingChar)
-                       .RemoveTrailingChars(leadingAndTralingChar);
+            return self.RemoveLeadingChars(leadingAndTrailingChar)
+                       .RemoveTrailingChars(leadingAndTrailingChar);
         }
 
         public static string Trimmed(this string self)

@@ -28,7 +28,7 @@ namespace Calmezo
 
         private static LogItem GetLogItem(string message, System.Exception exception = null, object detail = null)
         {
-            var d = new
+            var logDetail = new
             {
                 Exception = exception.IfDefined(e => new
                 {
@@ -40,9 +40,9 @@ namespace Calmezo
                 Detail = detail,
             };
 
-            var m = message ?? exception.IfDefined(e => e.Message);
+            var logMessage = message ?? exception.IfDefined(e => e.Message);
 
-            return new LogItem(System.DateTime.UtcNow, m, d);
+            return new LogItem(System.DateTime.UtcNow, logMessage, logDetail);
         }
     }
 }

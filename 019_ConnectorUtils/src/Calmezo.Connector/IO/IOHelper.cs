@@ -17,9 +17,7 @@ namespace Calmezo.Connector.IO
 			}
 
 			var relativeDir = Path.Combine(dirNames);
-			var fullTempDir = Path.Combine(baseDir, relativeDir);
-
-			return fullTempDir;
+			return Path.Combine(baseDir, relativeDir);
 		}
 
 		public static void EnsureEmptyDirectory(string dirPath)
@@ -123,12 +121,10 @@ namespace Calmezo.Connector.IO
 
 			var invalidChars = Path.GetInvalidFileNameChars();
 
-			var cleanFileName = new string(
+			return new string(
 				fileName
 				.Where(c => !invalidChars.Contains(c))
 				.ToArray());
-
-			return cleanFileName;
 		}
 
 		public static long? GetFileSize(string filePath)

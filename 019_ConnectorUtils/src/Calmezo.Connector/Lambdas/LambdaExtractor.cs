@@ -68,9 +68,7 @@ namespace Calmezo.Connector.Lambdas
 				.Select(m => m.Name)
 			;
 
-			var path = string.Join(separator, names);
-
-			return path;
+			return string.Join(separator, names);
 		}
 
 		/// <summary>
@@ -131,8 +129,7 @@ namespace Calmezo.Connector.Lambdas
 		private static IEnumerable<MemberInfo> ExtractTypeMemberPath(MemberExpression expression)
 		{
 			var operandMembers = ExtractTypeMemberPath(expression.Expression);
-			var members = operandMembers.Append(expression.Member);
-			return members;
+			return operandMembers.Append(expression.Member);
 		}
 
 		private static IEnumerable<MemberInfo> ExtractTypeMemberPath(ParameterExpression expression)

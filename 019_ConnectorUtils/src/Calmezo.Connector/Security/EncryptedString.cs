@@ -23,15 +23,15 @@ namespace Calmezo.Connector.Security
         {
             using (var aesAlgorithm = Aes.Create())
             using (var encryptor = aesAlgorithm.CreateEncryptor(key.Value, aesAlgorithm.IV))
-            using (var inputStream = new MemoryStream())
+            using (var memoryStream = new MemoryStream())
             {
-                using (var outputStream = new CryptoStream(inputStream, encryptor, CryptoStreamMode.Write))
-                using (var streamWriter = new StreamWriter(outputStream))
+                using (var cryptoStream = new CryptoStream(memoryStream, encryptor, CryptoStreamMode.Write))
+                using (var streamWriter = new StreamWriter(cryptoStream))
                 {
                     streamWriter.Write(value);
                 }
 
-                var encryptedBytesArray = inputStream.ToArray();
+                var encryptedBytesArray = memoryStream.ToArray();
                 var encryptedStringBytesArray = new byte[aesAlgorithm.IV.Length + encryptedBytesArray.Length];
 
                 aesAlgorithm.IV.CopyTo(encryptedStringBytesArray, 0);
@@ -76,9 +76,9 @@ namespace Calmezo.Connector.Security
         private string InternalDecrypt(EncryptionKey encryptionKey)
         {
             using (var aesAlgorithm = Aes.Create())
-            using (var encryptor = aesAlgorithm.CreateDecryptor(encryptionKey.Value, GetInitializationVector(this)))
+            using (var decryptor = aesAlgorithm.CreateDecryptor(encryptionKey.Value, GetInitializationVector(this)))
             using (var memoryStream = new MemoryStream(GetEncryptedData(this)))
-            using (var cryptoStream = new CryptoStream(memoryStream, encryptor, CryptoStreamMode.Read))
+            using (var cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
             using (var reader = new StreamReader(cryptoStream))
             {
                 return reader.ReadToEnd();
