@@ -102,7 +102,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Fias
         public override string ToString()
         {
             var currentTime = DateTime.Now;
-            var result = string.Format(
+            return string.Format(
                 "{0}KR|K#{1}|G#{2}|KC{3}|KT{4}|RN{5}|WS{6}|GD{7}|DT{8}|GA{9}|DA{10}|TI{11}|GN{12}|{13}{14}",
                 '\u0002',
                 this.Quantity,
@@ -119,7 +119,6 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Fias
                 this.GuestName,
                 '\u0003',
                 '\r');
-            return result;
         }
     }
 }

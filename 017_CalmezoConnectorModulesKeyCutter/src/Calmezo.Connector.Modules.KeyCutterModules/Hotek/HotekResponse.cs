@@ -105,7 +105,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Hotek
             }
 
             var currentData = data[pos++];
-            if (((char)(currentData)).SafeNotEquals('\u0002'))
+            if (((char)currentData).SafeNotEquals((char)ControlCharacters.STX))
             {
                 throw new ArgumentException(@"No STX in message");
             }
@@ -119,7 +119,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Hotek
                 }
 
                 var exitCharacter = (char)data[pos];
-                if (exitCharacter.SafeEquals('\u0003'))
+                if (exitCharacter.SafeEquals((char)ControlCharacters.ETX))
                 {
                     break;
                 }

@@ -17,7 +17,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.AssaAbloyVision.Messages
         private static readonly byte CheckOutTimeField = 0x4F; // 'O'
 
         private static readonly byte CheckOutOldCheckInNew = 0x49; // 'I'
-        private static readonly byte CheckingWithDuplicate = 0x41; // 'A'
+        private static readonly byte CheckInWithDuplicate = 0x41; // 'A'
 
         public CheckInMessage(
             KeyType keyType,
@@ -68,7 +68,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.AssaAbloyVision.Messages
         public override System.IO.MemoryStream GetValue()
         {
             var message = CreateHeader(EncodeRemotely, this.MessageSize);
-            message.Write(this.KeyType.SafeEquals(KeyType.Duplicate).Match(t => CheckingWithDuplicate, f => CheckOutOldCheckInNew));
+            message.Write(this.KeyType.SafeEquals(KeyType.Duplicate).Match(t => CheckInWithDuplicate, f => CheckOutOldCheckInNew));
 
             var startPosition = message.Position;
             message.Write(RecordSeparator).Write(RoomNameField).Write(RoomNumber);

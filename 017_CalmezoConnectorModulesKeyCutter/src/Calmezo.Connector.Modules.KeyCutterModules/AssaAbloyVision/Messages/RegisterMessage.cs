@@ -28,12 +28,12 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.AssaAbloyVision.Messages
             message.Write(licenseBytes, 0, Math.Min(licenseBytes.Length, MaxLicenseAndApplicationNameLength));
             message.Write(0);
 
-            message.Position = Messages.VisionMessage.HeaderLength + 20;
+            message.Position = HeaderLength + 20;
             var applicationNameBytes = System.Text.Encoding.ASCII.GetBytes(ApplicationName);
             message.Write(applicationNameBytes, 0, Math.Min(applicationNameBytes.Length, MaxLicenseAndApplicationNameLength));
             message.Write(0);
 
-            message.Position = Messages.VisionMessage.HeaderLength + 40;
+            message.Position = HeaderLength + 40;
             message.Write(0);
             return message;
         }
