@@ -152,8 +152,8 @@ namespace Calmezo.Connector.Modules.KeyCutterVingcardModule
 
         private void AddMD5FieldToRequest(HttpWebRequest request, string content)
         {
-            byte[] md5Storage = CalculateMD5Hash(content);
-            string md5Base64Encoded = Convert.ToBase64String(md5Storage);
+            byte[] md5Hash = CalculateMD5Hash(content);
+            string md5Base64Encoded = Convert.ToBase64String(md5Hash);
             request.Headers["Content-MD5"] = md5Base64Encoded;
         }
 
@@ -172,8 +172,7 @@ namespace Calmezo.Connector.Modules.KeyCutterVingcardModule
             using (MD5 md5 = MD5.Create())
             {
                 byte[] inputBytes = Encoding.UTF8.GetBytes(input);
-                byte[] hash = md5.ComputeHash(inputBytes);
-                return hash;
+                return md5.ComputeHash(inputBytes);
             }
         }
 
@@ -298,26 +297,26 @@ namespace Calmezo.Connector.Modules.KeyCutterVingcardModule
 
         private void SignRequest(HttpWebRequest request, string method, string urlString)
         {
-            string reqdate = request.Date.ToUniversalTime().ToString("r");
-            string contenttype = request.Headers["Content-MD5"];
+            string requestDate = request.Date.ToUniversalTime().ToString("r");
+            string contentMD5 = request.Headers["Content-MD5"];
 
-            string str2sign = method + "\n" + contenttype + "\n";
+            string stringToSign = method + "\n" + contentMD5 + "\n";
             if (request.ContentType != null)
             {
-                str2sign += request.ContentType;
+                stringToSign += request.ContentType;
             }
 
-            str2sign = str2sign + "\n" + reqdate + "\n";
+            stringToSign = stringToSign + "\n" + requestDate + "\n";
 
             Uri uri = new Uri(urlString);
-            str2sign += uri.PathAndQuery;
+            stringToSign += uri.PathAndQuery;
 
-            Log.Debug("Signing string '" + str2sign);
+            Log.Debug("Signing string '" + stringToSign);
 
             string signedStr = "";
-            using (HMACSHA1 myhmacsha1 = new HMACSHA1(Encoding.UTF8.GetBytes(authenticationToken)))
+            using (HMACSHA1 hmac = new HMACSHA1(Encoding.UTF8.GetBytes(authenticationToken)))
             {
-                byte[] hashValue = myhmacsha1.ComputeHash(Encoding.UTF8.GetBytes(str2sign));
+                byte[] hashValue = hmac.ComputeHash(Encoding.UTF8.GetBytes(stringToSign));
 
                 // Convert it to base64string...
                 signedStr = Convert.ToBase64String(hashValue);
