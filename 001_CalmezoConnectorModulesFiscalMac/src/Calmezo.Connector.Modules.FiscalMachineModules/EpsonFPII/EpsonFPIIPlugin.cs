@@ -96,10 +96,10 @@ namespace Calmezo.Connector.Modules.FiscalMachineModules.EpsonFPII
 
         private string GetRebatedBillData(PluginCommand command, FiscalMachineCommandData commandData)
         {
-            var itFmData = Check(GetItalianFiscalMachineData(commandData.BillFiscalMachineData), "Invalid rebated receipt data.");
-            var receiptSequence = (itFmData.RebatedReceiptSequence ?? 9999).ToString("0000");
-            var receiptNumber = (itFmData.RebatedReceiptNumber ?? 9999).ToString("0000");
-            var refundDate = itFmData.RebatedReceiptDateTimeUtc.FromIso8601String().FromUtc(HostInfo.LocalTimeZone).ToString("ddMMyyyy");
+            var italianFiscalMachineData = Check(GetItalianFiscalMachineData(commandData.BillFiscalMachineData), "Invalid rebated receipt data.");
+            var receiptSequence = (italianFiscalMachineData.RebatedReceiptSequence ?? 9999).ToString("0000");
+            var receiptNumber = (italianFiscalMachineData.RebatedReceiptNumber ?? 9999).ToString("0000");
+            var refundDate = italianFiscalMachineData.RebatedReceiptDateTimeUtc.FromIso8601String().FromUtc(HostInfo.LocalTimeZone).ToString("ddMMyyyy");
             return string.Format(RebateSoapMessageTemplate, 
                 GetBillHeader(commandData.Bill).Select(t => t.XmlValue).MkString(Environment.NewLine),
                 $"REFUND {receiptSequence} {receiptNumber} {refundDate}",
