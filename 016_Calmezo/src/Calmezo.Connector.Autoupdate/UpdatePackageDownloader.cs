@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Net;
 using System.Threading;
-using System.Threading.Tasks;
 using log4net;
 using Calmezo.Connector.IO;
 
