@@ -1,6 +1,7 @@
 #region
 
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -44,16 +45,15 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
 				{
 					socket.Connect();
 
-					var responses = new Stack<string>();
-					socket.OnMessage += (sender, args) => { responses.Push(args.Data); };
+					var responses = new ConcurrentQueue<string>();
+					socket.OnMessage += (sender, args) => { responses.Enqueue(args.Data); };
 					Send(socket, GetLoginMessage(configuration.MerchantIdentifier, configuration.MerchantSecretKey, modeEquals ? ProviderMode.PRODUCTION : ProviderMode.STAGING));
 
 					while (true)
 					{
 						Check(stopwatch.Elapsed <= Timeout, "Command processing timed out.");
-						if (responses.NonEmpty())
+						if (responses.TryDequeue(out var lastMessage))
 						{
-							var lastMessage = responses.Pop();
 							Log.LogInfo("[Payworks] Response received.", new { Message = lastMessage });
 							var typedMessage = new PayworkTypedMessage(Check(Deserialize<PayworkMessage>(lastMessage), "Unknown response.")); 
 							if (typedMessage.IsLoginResponse)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Calmezo.Connector.Linq;
 using Calmezo.Connector.Modularity;
@@ -39,11 +40,11 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
                 {
                     socket.Connect();
 
-                    var responses = new Stack<string>();
+                    var responses = new ConcurrentQueue<string>();
 
                     socket.OnMessage += (sender, args) =>
                     {
-                        responses.Push(args.Data);
+                        responses.Enqueue(args.Data);
                     };
 
                     Send(socket, GetLoginMessage(payworksConfiguration));
@@ -52,10 +53,8 @@ namespace Calmezo.Connector.Modules.CardReaderModules.Payworks
                     {
                         Check(sw.Elapsed <= Timeout, "Command processing timed out.", PaymentTransactionState.Unknown);
 
-                        if (responses.NonEmpty())
+                        if (responses.TryDequeue(out var responseMessage))
                         {
-                            var responseMessage = responses.Pop();
-
                             Log.LogInfo("[Payworks] Response received.", new { responseMessage });
 
                             var response = Check(Deserialize<PayworkMessage>(responseMessage), "Unknown response.", PaymentTransactionState.Failed);

@@ -75,7 +75,7 @@ namespace Calmezo.Connector.Modules.KeyCutterModules.Fias
 
                         this.SendAndReceive(socket, new FiasLinkEndMessage());
                     }
-                    catch (ConnectionException exception)
+                    catch (ConnectorException exception)
                     {
                         // Send the Link End message and forward the exception to the interface
                         this.SendAndReceive(socket, new FiasLinkEndMessage());
