@@ -220,7 +220,7 @@ namespace Calmezo.Connector.Modularity
                         {
                             MergeDeviceCommandsCore(source, target);
                         }
-                        return true;
+                        return target.State != PluginCommandState.Error;
                     default:
                         return false;
                 }

@@ -73,7 +73,7 @@ namespace Calmezo.Connector
         {
             get
             {
-                if (Instance.PlatformAddress.SafeEquals(DefaultPlatformAddress))
+                if (Instance.GetRestPlatformAddress().SafeEquals(DefaultPlatformAddress))
                 {
                     // For the production environment, Connector client token never changes.
                     return "<PRODUCTION_CLIENT_TOKEN>";

@@ -80,7 +80,8 @@ namespace Calmezo.Connector
         {
             try
             {
-                using (var mgmtCollection = new ManagementObjectSearcher("SELECT ProcessId, ExecutablePath, CommandLine FROM Win32_Process").Get())
+                using (var searcher = new ManagementObjectSearcher("SELECT ProcessId, ExecutablePath, CommandLine FROM Win32_Process"))
+                using (var mgmtCollection = searcher.Get())
                 {
                     var startDirPath = this.GetStartDirPath();
                     string parentDirectory = Path.GetFullPath(Path.Combine(startDirPath, "..\\"));

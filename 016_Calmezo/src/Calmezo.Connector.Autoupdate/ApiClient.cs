@@ -57,7 +57,7 @@ namespace Calmezo.Connector.Autoupdate
 
         private string GetApiUrl(params string[] path)
         {
-            var url = PlatformAddress + '/' + ApiName;
+            var url = PlatformAddress.TrimEnd('/') + '/' + ApiName;
             if (path.NonEmpty())
             {
                 var appPath = string.Join("/", path);

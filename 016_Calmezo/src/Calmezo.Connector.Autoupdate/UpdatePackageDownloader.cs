@@ -84,8 +84,8 @@ namespace Calmezo.Connector.Autoupdate
             var wasCompleted = false;
             var filePath = PrepareTargetFilePath(version);
             using (var wc = new WebClient())
+            using (cancelToken.Register(wc.CancelAsync))
             {
-                cancelToken.Register(wc.CancelAsync);
                 AsyncCompletedEventHandler downloadCompletedHandler = (sender, e) =>
                 {
                     if (!e.Cancelled && (e.Error == null))

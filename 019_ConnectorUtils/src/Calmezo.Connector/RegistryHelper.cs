@@ -59,7 +59,7 @@ namespace Calmezo.Connector
                 node = root.OpenSubKey(path, writable);
                 if (node == null && writable)
                 {
-                    root.CreateSubKey(path);
+                    root.CreateSubKey(path)?.Dispose();
                     node = root.OpenSubKey(path, writable);
                 }
                 if (node != null)

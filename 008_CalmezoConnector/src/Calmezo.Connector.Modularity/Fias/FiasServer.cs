@@ -95,8 +95,8 @@ namespace Calmezo.Connector.Modularity.Fias
         {
             this.ServerAction(() =>
             {
-                this.isStopped = true;
                 this.CloseConnection();
+                this.isStopped = true;
 
                 this.socketListener.IfDefined(l =>
                         {

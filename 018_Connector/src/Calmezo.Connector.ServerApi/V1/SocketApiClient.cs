@@ -188,8 +188,8 @@ namespace Calmezo.Connector.ServerApi.V1
                     }
                     .MkString("-", trimItems: true);
 
-                var ex = args.Exception.IfDefined(e => new ApplicationException(errorMessage),
-                                                  () => new ApplicationException("Unkown error in SocketApiClient"));
+                var ex = args.Exception.IfDefined(e => new ApplicationException(errorMessage, e),
+                                                  () => new ApplicationException(errorMessage.FirstNonEmpty("Unkown error in SocketApiClient")));
 
                 OnErrorOccured(new ExceptionEventArgs(ex));
             }

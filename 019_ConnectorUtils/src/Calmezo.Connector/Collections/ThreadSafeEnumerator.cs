@@ -24,6 +24,7 @@ namespace Calmezo.Connector.Collections
 			catch
 			{
 				locker = rwLocker;
+				throw;
 			}
 
 			enumerator = collectionEnumerator;

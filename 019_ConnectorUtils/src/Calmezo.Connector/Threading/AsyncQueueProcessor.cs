@@ -53,7 +53,7 @@ namespace Calmezo.Connector.Threading
             lock (syncRoot)
             {
                 Task task = null;
-                processingTask = task = Task.Run(() =>
+                processingTask = task = new Task(() =>
                 {
                     try
                     {
@@ -76,6 +76,7 @@ namespace Calmezo.Connector.Threading
                         }
                     }
                 });
+                task.Start();
             }
         }
 
@@ -98,7 +99,7 @@ namespace Calmezo.Connector.Threading
                     }
                 }
 
-                if (Check.IsNull(items))
+                if (Check.IsNull(item))
                 {
                     continue;
                 }

@@ -13,6 +13,7 @@ namespace Calmezo.Connector.Threading
 
             switch (self.Status)
             {
+                case TaskStatus.Created:
                 case TaskStatus.Running:
                 case TaskStatus.WaitingForActivation:
                 case TaskStatus.WaitingForChildrenToComplete:
